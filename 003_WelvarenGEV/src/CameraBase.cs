@@ -1,7 +1,7 @@
 using System;
 using Welvaren.Threading.Tasks;
 using Welvaren.Imaging;
-using Welvaren.Common;
+using Welvaren.Memory;
 using Welvaren.Threading;
 using System.Runtime.InteropServices;
 

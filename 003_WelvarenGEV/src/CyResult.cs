@@ -52,6 +52,11 @@ namespace Welvaren.GEV
         /// </summary>
         public const uint MAX = 41;
 
+        // The same codes under the names the MVC3000 camera uses.
+        public const uint CY_RESULT_OK = OK;
+        public const uint CY_RESULT_NOT_FOUND = NOT_FOUND;
+        public const uint CY_RESULT_RS_232_NAK = UNKNOWN_ERROR;
+
         /// <summary>
         /// Converts any non-OK code into a CyException, so callers can rely on straight-line
         /// success after this call.

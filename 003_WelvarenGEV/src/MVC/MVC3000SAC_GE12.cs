@@ -350,7 +350,7 @@ namespace Welvaren.GEV.MVC
 
 		public static MVC3000SAC_GE12 Create(string ip, string mac)
 		{
-			return new MVC3000SAC_GE12(mac, ip);
+			return new MVC3000SAC_GE12(ip, mac);
 		}
 
 		private uint DeviceResetCallback(IntPtr aContext, uint aCallbackId, uint aTimeStamp, uint aStatus)

@@ -1,0 +1,6 @@
+namespace Welvaren.GEV
+{
+    internal class CyEvent : CySynchro
+    {
+    }
+}
