@@ -17,8 +17,14 @@ namespace Welvaren.Examples
             {
                 case "laser":
                     return LaserMarkingMode.Run(rest);
+                case "gige":
+                    return GigEMode.Run(rest);
+                case "sensor":
+                    return SensorMode.Run(rest);
                 default:
                     Console.WriteLine("usage: Welvaren.Examples.exe laser JOBFILE");
+                    Console.WriteLine("       Welvaren.Examples.exe gige [IP [FRAMES]]");
+                    Console.WriteLine("       Welvaren.Examples.exe sensor [FRAMES]");
                     return 2;
             }
         }

@@ -1955,7 +1955,7 @@ namespace Welvaren.Cameras.Sizector3D
 
         /// <summary>
         /// 图像数据拷贝(Binning 模式下图像拷贝)
-        /// 不截图，不镜像
+        /// Trims and mirrors as CopyDepthImage does.
         /// </summary>
         /// <param name="imageBuffer"></param>
         /// <param name="mData">Binning 数据</param>
@@ -2030,8 +2030,13 @@ namespace Welvaren.Cameras.Sizector3D
                                     // The binning copy reads every second column and every second
                                     // row of a source that is twice as wide. For example, output
                                     // (3, 1) reads source index 6 + 4·width, which is column 6 of
-                                    // source row 2. There is no trim here.
+                                    // source row 2. The defect trim is then cut off as in
+                                    // CopyDepthImage.
                                     int index1 = 2 * x0 + 4 * y0 * width;
+                                    if ((HasDefect && (((x0 < TrimLeft_ForDefect) || (x0 > (width - TrimRight_ForDefect - 1)) || (y0 < TrimUp_ForDefect) || (y0 > (height - TrimDown_ForDefect - 1))))))
+                                        continue;
+                                    if (HasDefect)
+                                        index0 = x0 - TrimLeft_ForDefect + (y0 - TrimUp_ForDefect) * (width - TrimLeft_ForDefect - TrimRight_ForDefect);
                                     if (sourceImage[index1] == 0 || sourceImage[index1] == 65535)
                                     {
                                         imageBuffer_[index0] = float.NaN;
@@ -2051,8 +2056,12 @@ namespace Welvaren.Cameras.Sizector3D
                                 {
                                     int index0 = x0 + y0 * width;
                                     // The mirrored binning copy reads source column 2·(width − x0
-                                    // − 1), so output column 0 takes the rightmost sampled column.
+                                    // − 1), so output column 0 takes the rightmost kept column.
                                     int index1 = 2 * (width - x0 - 1) + 4 * y0 * width;
+                                    if ((HasDefect && (((x0 < TrimRight_ForDefect) || (x0 > (width - TrimLeft_ForDefect - 1)) || (y0 < TrimUp_ForDefect) || (y0 > (height - TrimDown_ForDefect - 1))))))
+                                        continue;
+                                    if (HasDefect)
+                                        index0 = x0 - TrimRight_ForDefect + (y0 - TrimUp_ForDefect) * (width - TrimLeft_ForDefect - TrimRight_ForDefect);
 
                                     if (sourceImage[index1] == 0 || sourceImage[index1] == 65535)
                                     {
