@@ -21,10 +21,13 @@ namespace Welvaren.Examples
                     return GigEMode.Run(rest);
                 case "sensor":
                     return SensorMode.Run(rest);
+                case "view":
+                    return ViewMode.Run(rest);
                 default:
                     Console.WriteLine("usage: Welvaren.Examples.exe laser JOBFILE");
                     Console.WriteLine("       Welvaren.Examples.exe gige [IP [FRAMES]]");
                     Console.WriteLine("       Welvaren.Examples.exe sensor [FRAMES]");
+                    Console.WriteLine("       Welvaren.Examples.exe view [SECONDS]");
                     return 2;
             }
         }

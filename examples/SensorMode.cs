@@ -16,25 +16,12 @@ namespace Welvaren.Examples
         public static int Run(string[] args)
         {
             int frames = args.Length > 0 ? int.Parse(args[0]) : 3;
-            // The calibration files are kept in %HLAOI_ROOT%.
-            string root = Environment.GetEnvironmentVariable("HLAOI_ROOT");
-            if (string.IsNullOrEmpty(root))
+            string root;
+            var camera = Connect(out root);
+            if (camera == null)
             {
-                root = Path.Combine(Path.GetTempPath(), "hlaoi");
-                Environment.SetEnvironmentVariable("HLAOI_ROOT", root);
-            }
-            Directory.CreateDirectory(root);
-
-            var camera = SizectorCamera.Current;
-            if (!camera.Isopen)
-            {
-                Console.WriteLine("No 3D sensor connected.");
                 return 1;
             }
-            camera.Version = 1;
-            camera.HeightDataType = 1;
-            camera.SoftTrigger();
-            camera.StartScan();
             Console.WriteLine("Connected; frames are {0} x {1} after the defect trim.", camera.ImageWidth, camera.ImageHeight);
 
             var heights = new float[camera.ImageHeight, camera.ImageWidth];
@@ -75,7 +62,34 @@ namespace Welvaren.Examples
             return 0;
         }
 
-        static bool WaitFor(Func<bool> condition)
+        /// <summary>
+        /// Connects to the sensor (calibration files in %HLAOI_ROOT%, $TMP/hlaoi when unset) and
+        /// starts a soft-triggered scan of world heights; null when no sensor is connected.
+        /// </summary>
+        internal static SizectorCamera Connect(out string root)
+        {
+            root = Environment.GetEnvironmentVariable("HLAOI_ROOT");
+            if (string.IsNullOrEmpty(root))
+            {
+                root = Path.Combine(Path.GetTempPath(), "hlaoi");
+                Environment.SetEnvironmentVariable("HLAOI_ROOT", root);
+            }
+            Directory.CreateDirectory(root);
+
+            var camera = SizectorCamera.Current;
+            if (!camera.Isopen)
+            {
+                Console.WriteLine("No 3D sensor connected.");
+                return null;
+            }
+            camera.Version = 1;
+            camera.HeightDataType = 1;
+            camera.SoftTrigger();
+            camera.StartScan();
+            return camera;
+        }
+
+        internal static bool WaitFor(Func<bool> condition)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())

@@ -502,8 +502,8 @@ namespace Welvaren.Cameras.Sizector3D
             // 
             AutoScaleDimensions = new SizeF(6F, 12F);
             AutoScaleMode = AutoScaleMode.Font;
-            Controls.Add(panelTop);
             Controls.Add(DisplayPnl);
+            Controls.Add(panelTop);
             Name = "ShowViewDll";
             Size = new Size(512, 512);
             panelTop.ResumeLayout(false);
