@@ -108,20 +108,12 @@ namespace Welvaren.Tests
                 return FrameNumber(frame, width, height, red, green, blue);
             }
 
-            /// <summary>
-            /// Camera's grab loop waits for its frames to be read, so they are read while it
-            /// closes.
-            /// </summary>
             public void Dispose()
             {
-                var closing = System.Threading.Tasks.Task.Run(() => Cam.Close());
-                var sink = new byte[1 << 20];
-                for (int i = 0; !closing.Wait(20); i++)
+                if (!System.Threading.Tasks.Task.Run(() => Cam.Close()).Wait(5000))
                 {
-                    if (i == 1000) throw new TimeoutException("Close did not end.");
-                    QueryFrame(sink, 0);
+                    throw new TimeoutException("Close did not end.");
                 }
-                closing.Wait();
             }
         }
 
@@ -239,26 +231,21 @@ namespace Welvaren.Tests
         [Fact]
         public void GrabContinuous_RunsUntilStopGrab()
         {
-            using (var gev = Gev.Open("Camera", "127.0.0.24"))
+            var gev = Gev.Open("Camera", "127.0.0.24");
+            var frame = new byte[W * H];
+            gev.Cam.GrabContinuous();
+            for (int i = 0; i < 4; i++)
             {
-                var frame = new byte[W * H];
-                gev.Cam.GrabContinuous();
-                for (int i = 0; i < 40; i++)
-                {
-                    Assert.Equal(i, gev.QueryFrame(frame, 5000));
-                }
-
-                var stopping = System.Threading.Tasks.Task.Run(gev.StopGrab);
-                for (int i = 0; !stopping.Wait(20); i++)
-                {
-                    Assert.True(i < 1000, "StopGrab did not end.");
-                    gev.QueryFrame(frame, 0);
-                }
-                while (gev.QueryFrame(frame, 0) >= 0)
-                {
-                }
-                Assert.Equal(-1, gev.QueryFrame(frame, 300));
+                Assert.Equal(i, gev.QueryFrame(frame, 5000));
             }
+
+            System.Threading.Thread.Sleep(300);
+            Assert.True(System.Threading.Tasks.Task.Run(gev.StopGrab).Wait(5000), "StopGrab did not end.");
+            while (gev.QueryFrame(frame, 0) >= 0)
+            {
+            }
+            Assert.Equal(-1, gev.QueryFrame(frame, 300));
+            gev.Dispose();
         }
 
         [Theory]

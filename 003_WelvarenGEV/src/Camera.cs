@@ -723,7 +723,14 @@ namespace Welvaren.GEV
                     for (int i = 0; i < number && !queryCancel(); i++)
                     {
                         int id = i;
-                        GlobalMemory globalMem = _freeMemoryQueue.GetFreeMemory();
+                        GlobalMemory globalMem;
+                        while (!_freeMemoryQueue.TryGetFreeMemory(50, out globalMem) && !queryCancel())
+                        {
+                        }
+                        if (globalMem == null)
+                        {
+                            break;
+                        }
 
                         try
                         {
