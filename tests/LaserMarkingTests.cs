@@ -68,6 +68,10 @@ namespace Welvaren.Tests
             var project = LoadedProject(new string('x', 100));
             Assert.False(project.StartLaserMarking(0.3));
             Assert.Equal(1, project.skymark.SmIsMarking());
+
+            var empty = new AWXLaserMarkingProject();
+            Assert.True(empty.LoadJob(Job("# nothing to mark")));
+            Assert.False(empty.StartLaserMarking(2.0));
         }
 
         [Fact]
@@ -143,6 +147,9 @@ namespace Welvaren.Tests
             Assert.True(uc.ChanageRotation("", 0, 0, 90, true, true));
             Assert.True(uc.ChanageRotation("QR", 1, 2, 45, false, false));
             Assert.False(uc.ChanageRotation("NONE", 0, 0, 90, true, true));
+
+            Assert.True(uc.LoadJob(Job("# nothing to mark")));
+            Assert.False(uc.StartLaserMarking(2.0));
 
             Assert.Equal(0, uc.LaserPreHeat());
             Assert.Equal(0, uc.ShutDownLaserMarking());

@@ -128,7 +128,12 @@ namespace Welvaren.LaserMarkingProject
             {
                 bool result = false;
 
-                skymark.SmMarkEntityByName("", false);
+                // A nonzero code means the start was refused and nothing is marked.
+                if (skymark.SmMarkEntityByName("", false) != 0)
+                {
+                    Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingProject.StartLaserMarking SmMarkEntityByName Result:Failed");
+                    return false;
+                }
                 // Timeout is in seconds and measured from after the start call. Polling is every
                 // 100 ms, so a timeout of 2 allows about 20 checks; zero or a negative value
                 // returns false on the first pass.

@@ -178,7 +178,12 @@ namespace Welvaren.LaserMarkingProject
             {
                 bool result = false;
 
-                awxLaserMarkingControl.SmMarkEntityByName("", false);
+                // A nonzero code means the start was refused and nothing is marked.
+                if (awxLaserMarkingControl.SmMarkEntityByName("", false) != 0)
+                {
+                    Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.StartLaserMarking SmMarkEntityByName Result:Failed");
+                    return false;
+                }
                 // Timeout is in seconds; with 100 ms polling a value of 5 gives about 50 checks.
                 // Sleep runs on the calling thread, so the UI freezes for the whole wait.
                 DateTime StartDT = DateTime.Now;
