@@ -72,6 +72,7 @@ namespace Welvaren.Tests
             var empty = new AWXLaserMarkingProject();
             Assert.True(empty.LoadJob(Job("# nothing to mark")));
             Assert.False(empty.StartLaserMarking(2.0));
+            Assert.False(empty.StartLaserMarking());
         }
 
         [Fact]
@@ -150,6 +151,7 @@ namespace Welvaren.Tests
 
             Assert.True(uc.LoadJob(Job("# nothing to mark")));
             Assert.False(uc.StartLaserMarking(2.0));
+            Assert.False(uc.StartLaserMarking());
 
             Assert.Equal(0, uc.LaserPreHeat());
             Assert.Equal(0, uc.ShutDownLaserMarking());

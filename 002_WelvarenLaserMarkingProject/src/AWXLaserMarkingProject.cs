@@ -99,22 +99,29 @@ namespace Welvaren.LaserMarkingProject
         /// <summary>
         /// 開始雷雕
         /// </summary>
-        public void StartLaserMarking()
+        /// <returns>true:成功,false:失敗</returns>
+        public bool StartLaserMarking()
         {
             try
             {
-                // The empty name is passed through unchanged to SmMarkEntityByName, and its return
-                // code is not checked, so a refused start looks the same as a finished mark.
-                skymark.SmMarkEntityByName("", false);
+                // The empty name is passed through unchanged to SmMarkEntityByName; a nonzero code
+                // means the start was refused and nothing is marked.
+                if (skymark.SmMarkEntityByName("", false) != 0)
+                {
+                    Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingProject.StartLaserMarking SmMarkEntityByName Result:Failed");
+                    return false;
+                }
                 // Busy-waits with no sleep and no timeout: the calling thread spins at full CPU
                 // until SmIsMarking stops returning 1, and blocks forever if it never does.
                 while (skymark.SmIsMarking() == 1)
                 {
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingProject.StartLaserMarking Exception:" + ex);
+                return false;
             }
         }
         /// <summary>

@@ -149,22 +149,28 @@ namespace Welvaren.LaserMarkingProject
         /// <summary>
         /// 開始雷雕
         /// </summary>
-        public void StartLaserMarking()
+        /// <returns>true:成功,false:失敗</returns>
+        public bool StartLaserMarking()
         {
             try
             {
-                // The return code of the start call is ignored; a refused start ends the wait loop
-                // at once.
-                awxLaserMarkingControl.SmMarkEntityByName("", false);
+                // A nonzero code means the start was refused and nothing is marked.
+                if (awxLaserMarkingControl.SmMarkEntityByName("", false) != 0)
+                {
+                    Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.StartLaserMarking SmMarkEntityByName Result:Failed");
+                    return false;
+                }
                 // Spins without sleeping or a timeout and blocks the calling thread, the UI thread
                 // if called from a form, until marking stops.
                 while (awxLaserMarkingControl.SmIsMarking() == 1)
                 {
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.StartLaserMarking Exception:" + ex);
+                return false;
             }
         }
         /// <summary>
