@@ -321,10 +321,10 @@ namespace Welvaren.LaserMarkingProject
         /// <summary>
         /// 獲取文字匹配數量結果
         /// </summary>
-        /// <returns>獲取文字匹配數量結果</returns>
+        /// <returns>獲取文字匹配數量結果,-1:失敗</returns>
         public int GetCountEntity()
         {
-            var tempResult = 0;
+            var tempResult = -1;
             try
             {
                 // Counts text entities only, per the constants listed below.
@@ -339,7 +339,7 @@ namespace Welvaren.LaserMarkingProject
             catch (Exception ex)
             {
                 Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.GetCountEntity Exception:" + ex);
-                // On an exception this returns 0, the same as a job with no text entities.
+                // On an exception this returns -1, not the 0 of a job with no text entities.
                 return tempResult;
             }
         }
@@ -353,9 +353,8 @@ namespace Welvaren.LaserMarkingProject
         /// <returns>雷雕機關機 方法返回值</returns>
         public int ShutDownLaserMarking()
         {
-            // Starts at 0, so an exception returns 0, indistinguishable from whatever SmShutDown
-            // returns as 0.
-            var tempResult = 0;
+            // Starts at 1, so an exception returns a failure code, not the 0 of a shutdown done.
+            var tempResult = 1;
             try
             {
                 tempResult = awxLaserMarkingControl.SmShutDown();
