@@ -20,7 +20,7 @@ namespace Welvaren.LaserMarkingProject
 
         /// <summary>
         /// Two client controls are created, but only awxLaserMarkingControl is added to Controls
-        /// and used by the methods; skymark is only initialized.
+        /// and used by the methods; skymark is only initialized, and disposed with the control.
         /// </summary>
         private IContainer components = null;
         private OpenFileDialog openFileDialog1;
@@ -400,6 +400,10 @@ namespace Welvaren.LaserMarkingProject
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                skymark.Dispose();
             }
             base.Dispose(disposing);
         }
