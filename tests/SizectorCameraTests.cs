@@ -430,6 +430,21 @@ namespace Welvaren.Tests
         }
 
         [Fact]
+        public void CloseThenDisposeAndConnectingAgainTakesFrames()
+        {
+            var cam = Ready();
+            var worker = Worker(cam);
+            Assert.True(cam.Close());
+            cam.Dispose();
+            Assert.True(worker.Join(5000));
+            // As Forget does, but the worker flag stays as Close left it.
+            SizectorCamera.current = null;
+            SizectorCamera.isDisponsed = false;
+            cam = Ready();
+            Trigger(cam, 1);
+        }
+
+        [Fact]
         public void DisposeClosesTheSensorAndStopsTheWorker()
         {
             var cam = Ready();

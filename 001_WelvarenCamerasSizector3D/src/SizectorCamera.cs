@@ -302,7 +302,9 @@ namespace Welvaren.Cameras.Sizector3D
             LoadCorrectParams(correctFileName, correctFileName2);
 
             // The worker thread starts only after a successful open, and only here. If
-            // InitParameters never runs, frames are queued but never processed.
+            // InitParameters never runs, frames are queued but never processed. A Close before
+            // this left the stop flag set, so it is cleared for the new worker.
+            isCloseThread = false;
             receiveThead = new System.Threading.Thread(() => DoingDataThread());
             receiveThead.Priority = System.Threading.ThreadPriority.AboveNormal;
             receiveThead.Start();
@@ -916,7 +918,11 @@ namespace Welvaren.Cameras.Sizector3D
             {
                 // This code is run when you call Dispose() directly
                 // (and not indirectly from a finalizer).
-                Sensor.LoadDefaultSettings();
+                // Close may already have run and released the sensor.
+                if (Sensor != null)
+                {
+                    Sensor.LoadDefaultSettings();
+                }
                 System.Threading.Thread.Sleep(100);
                 Close();
 
@@ -2530,7 +2536,7 @@ namespace Welvaren.Cameras.Sizector3D
         {
             System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread  Start");
             // isCloseThread is static. Once Close sets it, this worker exits and no worker
-            // restarts until InitParameters runs again.
+            // restarts until InitParameters clears it and starts a new one.
             while (isCloseThread.Equals(false))
             {
                 if (queueDataFrame.Count <= 0)
@@ -2850,10 +2856,10 @@ namespace Welvaren.Cameras.Sizector3D
                 ret = false;
                 System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Close failed ");
             }
-            if ((receiveThead != null) && (receiveThead.ThreadState == System.Threading.ThreadState.Running))
+            if ((receiveThead != null) && receiveThead.IsAlive)
             {
                 isCloseThread = true;
-                System.Threading.Thread.Sleep(500);
+                receiveThead.Join(500);
             }
             return ret;
         }
