@@ -398,6 +398,27 @@ namespace Welvaren.Tests
         }
 
         [Fact]
+        public void FailedCalibrationPutsBackTheSensorSettings()
+        {
+            var cam = Ready();
+            var sensor = SimulatedDevice.Connected;
+            Func<object[]> state = () => new object[] { sensor.CorrectionMode, sensor.ProjectionMode, sensor.WorkingMode, sensor.BinningState, sensor.DataOutMode, sensor.TriggerSource };
+            var before = state();
+            // No point has a height, so the fit has nothing to work on.
+            SimulatedDevice.Scene = new SimulatedScene { Height = (head, x, y) => double.NaN };
+            cam.EnableCorrect = true;
+            try
+            {
+                Trigger(cam, 1);
+            }
+            finally
+            {
+                cam.EnableCorrect = false;
+            }
+            Assert.Equal(before, state());
+        }
+
+        [Fact]
         public void MalformedCalibrationLineKeepsTheEntriesBeforeIt()
         {
             File.WriteAllLines(ParamsFile, new[] { Line(0, 0, 1f), "", "10, 10 ; 2, 2", Line(200, 200, 3f) });

@@ -719,8 +719,8 @@ namespace Welvaren.Cameras.Sizector3D
             }
 
 
-            // Settings are saved here so they can be put back after calibration. They are restored
-            // only at the end of the try block.
+            // Settings are saved here so they can be put back after calibration, in the finally
+            // block.
             int stepSize = 16;
             uint orgCorrectionMode = Sensor.CorrectionMode;
             byte orgProjectionMode = Sensor.ProjectionMode;
@@ -861,18 +861,21 @@ namespace Welvaren.Cameras.Sizector3D
                     Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion write new pos correct params: " + posX + ", " + posY);
                     poseCorrectParams.Add(new KeyValuePair<int[], float[]>(pose, polyParams_f)); // 写入新的标定参数               
                 }
-
-                // Puts back the sensor settings saved before calibration.
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion Exception:" + ex);
+            }
+            finally
+            {
+                // Puts back the sensor settings saved before calibration, also when a snap or fit
+                // failed.
                 Sensor.CorrectionMode = orgCorrectionMode;
                 Sensor.ProjectionMode = orgProjectionMode;
                 Sensor.WorkingMode = orgWorkingMode;
                 Sensor.BinningState = orgBinningState;
                 Sensor.DataOutMode = orgDataOutMode;
                 Sensor.TriggerSource = orgTriggerSource;
-            }
-            catch (Exception ex)
-            {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion Exception:" + ex);
             }
             System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion End");
         }
