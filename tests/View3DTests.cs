@@ -379,6 +379,25 @@ namespace Welvaren.Tests
         }
 
         [Fact]
+        public void EachShowViewDllDrawsIntoItsOwnDisplayer()
+        {
+            Form form;
+            var first = NewShowViewDll(out form);
+            var second = new ShowViewDll();
+            try
+            {
+                first.ShowView(5328, 3040);
+                AssertFrame(Displayer(first).Frame, 0.011f);
+                Assert.Null(Displayer(second).Frame);
+            }
+            finally
+            {
+                second.Dispose();
+                Close(form);
+            }
+        }
+
+        [Fact]
         public void ResetWindowSizeSplitsTheParentBetweenLabelsAndDisplay()
         {
             Form form;

@@ -43,9 +43,9 @@ namespace Welvaren.Cameras.Sizector3D
         private SkinCheckBox skinCheckBox1;
         private Label ActualHeightValue;
         /// <summary>
-        /// Static, so building a second panel replaces the displayer that earlier panels draw into.
+        /// Each panel draws into its own displayer.
         /// </summary>
-        private static MPDisplayer3D DisplayModule;
+        private MPDisplayer3D DisplayModule;
         protected internal Label ThresholdValues;
 
         private Panel panelTop;
