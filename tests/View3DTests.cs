@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
@@ -371,6 +372,35 @@ namespace Welvaren.Tests
                 view.ShowView(5328, 3040);
                 Assert.Same(before, displayer.Frame);
                 Assert.Equal("T 9 ", Find<Label>(view, "ThresholdValues").Text);
+            }
+            finally
+            {
+                Close(form);
+            }
+        }
+
+        [Fact]
+        public void ShowViewsDrawDepthOnlyDataWithoutColour()
+        {
+            Form form;
+            var view = NewShowViewDll(out form);
+            try
+            {
+                foreach (var colour in new[] { null, new List<byte>() })
+                {
+                    Data(301).dataRGBAList = colour;
+                    view.ShowView(5328, 3040);
+                    var displayer = Displayer(view);
+                    Assert.Equal(Enumerable.Range(301, N).Select(z => (ushort)z), displayer.Frame.Z);
+                    Assert.Equal(MPDisplayer3D.MPModelTextureType.ColorImageDepth, displayer.ModelTexture);
+                    Assert.Equal(new[] { 0f, 1f }, new[] { displayer.ColorDepthImageMin, displayer.ColorDepthImageMax });
+
+                    View3D.Current.ShowView(5328, 3040);
+                    displayer = Displayer(View3D.Current);
+                    Assert.Equal(Enumerable.Range(301, N).Select(z => (ushort)z), displayer.Frame.Z);
+                    Assert.Equal(MPDisplayer3D.MPModelTextureType.MODELTEXTURE_HEIGHTIMAGE, displayer.ModelTexture);
+                    Assert.Equal(new[] { 0f, 1f }, new[] { displayer.ColorDepthImageMin, displayer.ColorDepthImageMax });
+                }
             }
             finally
             {

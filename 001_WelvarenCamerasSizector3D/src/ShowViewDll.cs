@@ -136,7 +136,7 @@ namespace Welvaren.Cameras.Sizector3D
                 ushort Height = (ushort)View3DData.Current.dataHeight;
                 int OnePiceSize = Width * Height;
 
-                if (View3DData.Current.dataRGBAList.Count <= 0)
+                if (View3DData.Current.dataRGBAList == null || View3DData.Current.dataRGBAList.Count <= 0)
                 {
                     isHasRGBData = false;
                 }
@@ -145,7 +145,6 @@ namespace Welvaren.Cameras.Sizector3D
                 // building the frame throws.
                 UpdateViewLab();
 
-                isHasRGBData = true;
                 ManagedDataFrameFixZMapSimpleStruct DataFrame = new ManagedDataFrameFixZMapSimpleStruct();
                 DataFrame.FrameInfo.DataInfo.DataFormat = DataFormatType.Single_Channel_with_External_Exposure;
                 DataFrame.FrameInfo.DataInfo.XPixResolution = Width;

@@ -105,20 +105,18 @@ namespace Welvaren.Cameras.Sizector3D
                 // back, e.g. 100x50 gives 5000 points and 15000 RGB bytes.
                 int m_dataBaseSize = dataWidth * dataHeight; ;
 
-                if (View3DData.Current.dataRGBAList.Count <= 0)
+                // Without four colour bytes for every point the depth-only path below is taken.
+                if (View3DData.Current.dataRGBAList == null || View3DData.Current.dataRGBAList.Count < 4 * m_dataBaseSize)
                 {
                     isHasRGBData = false;
                 }
-                // This assignment always runs, so the textured path below is always taken, even
-                // when the colour list is empty.
-                isHasRGBData =true;
                 ManagedDataFrameFixZMapSimpleStruct frame = new ManagedDataFrameFixZMapSimpleStruct();
                 frame.FrameInfo.DataInfo.DataFormat = DataFormatType.DATAKIND_FIXZMAP_SIMPLE;
                 frame.FrameInfo.DataInfo.XPixResolution = dataWidth;
                 frame.FrameInfo.DataInfo.YPixResolution = dataHeight;
 
                 // All three buffers are sized from width times height, so dataZList needs at least
-                // that many entries and dataRGBAList four times as many, or indexing throws.
+                // that many entries, or indexing throws.
                 frame.Z = new UInt16[dataWidth * dataHeight];
                 frame.AuxiliaryWhite = new byte[dataWidth * dataHeight];
                 frame.AuxiliaryRGB = new byte[3 * dataWidth * dataHeight];
@@ -266,7 +264,7 @@ namespace Welvaren.Cameras.Sizector3D
             DisplayModule.Display(frame);
 
             DisplayModule.ColorDepthImageMin = 0;
-            DisplayModule.ColorDepthImageMin = 1;
+            DisplayModule.ColorDepthImageMax = 1;
             DisplayModule.ModelTexture = MPDisplayer3D.MPModelTextureType.MODELTEXTURE_HEIGHTIMAGE;
             DisplayModule.TextureImageChannel = Auxiliary2DTypeEnum.DATAKIND_TXEXTURE_RGB;
             DisplayModule.UseNormVector = false;
