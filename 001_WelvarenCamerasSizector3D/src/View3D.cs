@@ -81,7 +81,7 @@ namespace Welvaren.Cameras.Sizector3D
             #endregion
             if (Version == 2)
             {
-                blockType *= 2;
+                blockType = 0.022f;
             }
         }
         /// <summary>
@@ -92,7 +92,7 @@ namespace Welvaren.Cameras.Sizector3D
             Trace.WriteLine("WELVAREN AOI ===>3DView ShowView: imageblockSizeX:" + imageblockSizeX.ToString()
            + ",imageblockSizeY:" + imageblockSizeY.ToString());
             isHasRGBData = View3DData.Current.isHasRGBData;
-            float yscale = 0.011f;
+            float yscale = blockType;
             Trace.WriteLine("WELVAREN AOI ===>   View3DData.Current.dataWidth:"+ View3DData.Current.dataWidth.ToString());
             Trace.WriteLine("WELVAREN AOI ===>   View3DData.Current.dataHeight:" + View3DData.Current.dataHeight.ToString());
             #region 显示图像
@@ -154,8 +154,8 @@ namespace Welvaren.Cameras.Sizector3D
                         }
 
                     }
-                // The model is 0.011 units per pixel across and centred on zero, e.g. 1000 pixels
-                // gives a width of 11 and an X origin of -5.5.
+                // The model is blockType units per pixel across (0.011, 0.022 after Version 2) and
+                // centred on zero, e.g. 1000 pixels at 0.011 give a width of 11 and an X origin of -5.5.
                 frame.FrameInfo.DeviceInfo.XMax = yscale * View3DData.Current.dataWidth * 1;
                 frame.FrameInfo.DeviceInfo.YMax = yscale * View3DData.Current.dataHeight * 1;
 
