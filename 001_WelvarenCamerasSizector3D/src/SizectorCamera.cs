@@ -325,9 +325,10 @@ namespace Welvaren.Cameras.Sizector3D
                 return;
             }
 
+            System.IO.FileStream fs = null;
             try
             {
-                var fs = System.IO.File.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                fs = System.IO.File.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.TextReader reader = new System.IO.StreamReader(fs);
                 poseCorrectParams = new List<KeyValuePair<int[], float[]>>();
                 while (true)
@@ -362,6 +363,12 @@ namespace Welvaren.Cameras.Sizector3D
             {
                 Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LoadCorrectParams Exceptipon:" + ex);
             }
+            finally
+            {
+                // A malformed line throws past the Close calls above.
+                if (fs != null)
+                    fs.Close();
+            }
             Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LoadCorrectParams End:");
         }
 
@@ -382,9 +389,11 @@ namespace Welvaren.Cameras.Sizector3D
                 return;
             }
 
+            System.IO.FileStream fs = null;
+            System.IO.TextReader reader2 = null;
             try
             {
-                var fs = System.IO.File.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
+                fs = System.IO.File.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
                 System.IO.TextReader reader = new System.IO.StreamReader(fs);
                 poseCorrectParams = new List<KeyValuePair<int[], float[]>>();
                 while (true)
@@ -419,7 +428,7 @@ namespace Welvaren.Cameras.Sizector3D
 
                 if (System.IO.File.Exists(filepath2) == true)
                 {
-                    System.IO.TextReader reader2 = new System.IO.StreamReader(System.IO.File.Open(filepath2, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite));
+                    reader2 = new System.IO.StreamReader(System.IO.File.Open(filepath2, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite));
                     while (true)
                     {
                         var s = reader2.ReadLine();
@@ -452,6 +461,14 @@ namespace Welvaren.Cameras.Sizector3D
             catch (Exception ex)
             {
                 Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LoadCorrectParams Exceptipon:" + ex);
+            }
+            finally
+            {
+                // A malformed line throws past the Close calls above.
+                if (fs != null)
+                    fs.Close();
+                if (reader2 != null)
+                    reader2.Close();
             }
             Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LoadCorrectParams End:");
         }
@@ -2768,6 +2785,7 @@ namespace Welvaren.Cameras.Sizector3D
             }
             catch (Exception ex)
             {
+                ret = false;
                 System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Open Exception:" + ex);
             }
             return ret;
@@ -2800,7 +2818,7 @@ namespace Welvaren.Cameras.Sizector3D
             }
 
             // 检查SDK与设备兼容性
-            if (Sensor.CurrentDeviceInfo.MinimumSDKVersion >= MPSizectorS_DotNet.MPSizectorS.GetSDKVersion())
+            if (Sensor.CurrentDeviceInfo.MinimumSDKVersion > MPSizectorS_DotNet.MPSizectorS.GetSDKVersion())
             {
                 System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Device required minimum SDK version is higher than current SDK version. Please use new version of SDK.");
             }
