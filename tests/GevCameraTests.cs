@@ -290,6 +290,25 @@ namespace Welvaren.Tests
         }
 
         [Theory]
+        [InlineData("MVC3000", "127.0.0.27")]
+        [InlineData("MVC5001", "127.0.0.28")]
+        public void Open_WithTheSystemSerialPortHoldingTheControlPort_StillLoadsTheDefaults(string kind, string ip)
+        {
+            // Each connect finds the system serial port enabled; with shutter type 1 only the load
+            // of the defaults, the first register write, restarts the frame count.
+            var gev = Gev.Create(kind, Mac, ip);
+            gev.Set("ShutterType", 1);
+            gev.Set("Width", W);
+            gev.Set("Height", H);
+            for (int i = 0; i < 2; i++)
+            {
+                gev.Cam.Open();
+                Assert.Equal(0, gev.GrabOne(W, H, 8, 8, 8));
+                gev.Dispose();
+            }
+        }
+
+        [Theory]
         [InlineData("Camera", "Width", 2048, 2049)]
         [InlineData("Camera", "Height", 1536, 1537)]
         [InlineData("Camera", "OffsetX", 0, -1)]

@@ -106,7 +106,10 @@ namespace Welvaren.GEV
             if (device.IsSystemSerialPortEnabled())
             {
                 result = device.DisableSystemSerialPort();
-                return result;
+                if (result != CyResult.OK)
+                {
+                    return result;
+                }
             }
 
             // The control port is reconfigured for each register write, so no port state is

@@ -49,9 +49,13 @@ namespace Welvaren.GEV
         {
             const uint serialPortIndex = 1;
 
-            // If the system serial port is enabled, this call only disables it and returns that
-            // result without sending anything.
-            if (device.IsSystemSerialPortEnabled()) return device.DisableSystemSerialPort();
+            // If the system serial port is enabled, it is disabled first; only a failure to
+            // disable it is returned without sending anything.
+            if (device.IsSystemSerialPortEnabled())
+            {
+                uint disabled = device.DisableSystemSerialPort();
+                if (disabled != 0) return disabled;
+            }
 
             uint result;
 

@@ -74,9 +74,13 @@ namespace Welvaren.GEV.MVC
 			// Disable System Port if it was enable.
 			if (device.IsSystemSerialPortEnabled())
 			{
-				// When the system port is enabled, this call only disables it and returns without
-				// sending the frame.
-				return device.DisableSystemSerialPort();
+				// The system port holds the control port, so it is disabled before the frame is
+				// sent; only a failure to disable it ends the write.
+				uint disabled = device.DisableSystemSerialPort();
+				if (disabled != (uint)CyResult.CY_RESULT_OK)
+				{
+					return disabled;
+				}
 			}
 
 			uint result = device.ConfigPort(_port, "8N1-9600");

@@ -80,7 +80,13 @@ namespace Welvaren.GEV.MVC
 
             // Serial port should be openned
             if (device.IsSystemSerialPortEnabled())
-                return device.DisableSystemSerialPort();
+            {
+                UInt32 uDisable = device.DisableSystemSerialPort();
+                if (uDisable != 0)
+                {
+                    return uDisable;
+                }
+            }
 
             // Serial port configuration
             UInt32 uRes = device.ConfigPort(uPortNum, "8N1-9600");

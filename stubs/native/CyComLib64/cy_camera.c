@@ -6,7 +6,8 @@
  *  - control port: command frames of 7 bytes (register, 4 value bytes MSB first, CR, LF), each
  *    answered by echoing its register byte. Register 0xA0 selects a sensor register and 0xA1
  *    writes it (the I2C address/value pair); other registers are kept as written. Writing 1 to
- *    sensor register 0x0D loads the defaults, writing 1 to 0x0B restarts the frame count;
+ *    sensor register 0x0D loads the defaults (a sensor reset, which also restarts the frame
+ *    count), writing 1 to 0x0B restarts the frame count;
  *  - frames: Bayer GRBG, one byte a pixel; pixel (x, y) of sensor frame n is
  *    ((x + y + n) & 31) * gain / 8 (at most 255), where gain is (g & 0x3F), doubled when bit 6
  *    is set, for the sensor register g of its colour: 0x2B green on red rows, 0x2D red, 0x2C blue,
@@ -47,6 +48,7 @@ static void load_defaults(void)
 {
     memset(cam.sensor, 0, sizeof cam.sensor);
     cam.sensor[0x2B] = cam.sensor[0x2C] = cam.sensor[0x2D] = cam.sensor[0x2E] = 8;
+    cam.frame = 0;
     cam.loaded = 1;
 }
 

@@ -3,7 +3,8 @@
  * connects to the simulated camera of cy_camera.c, and the device it hands out for the camera's
  * control port. A grab is queued and returns at once; the grabber's worker thread exposes one
  * frame of SIZE_X x SIZE_Y into it every FRAME_MS and signals its event with the result. Each
- * grab has its frame exposed, in continuous mode or not.
+ * grab has its frame exposed, in continuous mode or not. The device's system serial port holds
+ * the control port from each connect until DisableSystemSerialPort.
  */
 #include <stdio.h>
 #include <string.h>
@@ -25,7 +26,7 @@ typedef struct Grabber Grabber;
 typedef struct {
     CyObj obj;
     Grabber *grabber;
-    int port_configured;
+    int port_configured, system_port;
     unsigned char answer[64];
     unsigned answer_len;
 } Device;
@@ -157,6 +158,7 @@ unsigned CyGrabber_Connect(void *aHandle, void *aConfig, unsigned aFlags)
         g->connected = 1;
         g->stopping = 0;
         g->device.port_configured = 0;
+        g->device.system_port = 1;
         g->device.answer_len = 0;
         pthread_create(&g->worker, NULL, worker, g);
     }
@@ -337,7 +339,7 @@ unsigned CyDevice_SendCommand(void *aHandle, unsigned aPort, const unsigned char
         result = CY_NOT_CONNECTED;
     else if (aPort != CONTROL_PORT)
         result = CY_NOT_SUPPORTED;
-    else if (!d->port_configured)
+    else if (!d->port_configured || d->system_port)
         result = CY_STATE_ERROR;
     else
         result = cy_camera_serial(aSrc, aSize, d->answer, &d->answer_len, sizeof d->answer);
@@ -372,9 +374,24 @@ unsigned CyDevice_ReceiveAnswer(void *aHandle, unsigned aPort, unsigned char *aD
     return result;
 }
 
-/* The simulated device has no system serial port taking the control port. */
 int CyDevice_IsSystemSerialPortEnabled(void *aHandle)
 {
-    (void)aHandle;
-    return 0;
+    Device *d;
+    int enabled;
+    pthread_mutex_lock(&cy_lock);
+    d = live_device(aHandle);
+    enabled = d != NULL && d->system_port;
+    pthread_mutex_unlock(&cy_lock);
+    return enabled;
+}
+
+unsigned CyDevice_DisableSystemSerialPort(void *aHandle)
+{
+    Device *d;
+    pthread_mutex_lock(&cy_lock);
+    d = live_device(aHandle);
+    if (d != NULL)
+        d->system_port = 0;
+    pthread_mutex_unlock(&cy_lock);
+    return d != NULL ? CY_OK : CY_NOT_CONNECTED;
 }
