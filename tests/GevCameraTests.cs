@@ -286,6 +286,8 @@ namespace Welvaren.Tests
                 gev.Set("Width", 8);
                 gev.Set("Height", 4);
                 Assert.Equal(0, gev.GrabOne(8, 4, 16, g[1], g[2]));
+                gev.Set("IntTime", 100);
+                Assert.Equal(0, gev.GrabOne(8, 4, 16, g[1], g[2]));
             }
         }
 

@@ -317,6 +317,7 @@ namespace Welvaren.GEV
                 }
 
                 _inttime = value;
+                InvalidParameters();
             }
         }
 

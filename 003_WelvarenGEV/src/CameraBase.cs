@@ -85,6 +85,8 @@ namespace Welvaren.GEV
                 }
 
                 _inttime = (int)value;
+
+                InvalidParameters();
             }
         }
         private bool _isInitialized;

@@ -254,6 +254,7 @@ namespace Welvaren.GEV.MVC
 				}
 
 				_inttime = value;
+				InvalidParameters();
 			}
 		}
 

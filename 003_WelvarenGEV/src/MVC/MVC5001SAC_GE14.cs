@@ -263,6 +263,8 @@ namespace Welvaren.GEV.MVC
                 }
 
                 _inttime = value;
+
+                InvalidParameters();
             }
         }
 
