@@ -473,8 +473,8 @@ namespace Welvaren.GEV.MVC
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.PIXEL_DEPTH, _pixelDepth));
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.PIXEL_SHIFTING, _pixelShifting));
             
-            // The grabber offsets are always 0, and the sensor window is not written here. Width
-            // and Height only set the grabber frame size.
+            // The grabber offsets are always 0; the offsets and size place the sensor window,
+            // which is written after the defaults are loaded.
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.OFFSET_X, 0));
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.OFFSET_Y, 0));
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.SIZE_X, _pixelWidth));
@@ -490,6 +490,7 @@ namespace Welvaren.GEV.MVC
             CyDevice device = _grabber.GetDevice();
 
             LoadDefault(device);
+            SetImageSize(device, (ushort)_pixelWidth, (ushort)_pixelHeight, (ushort)(_offsetX + 28), (ushort)(_offsetY + 16));
             // An integration time of 0 is treated as unset and replaced with 1944.
             SetIntTime(device, (ushort)((_inttime == 0) ? 1944 : _inttime));
             // Gains are truncated to integers, and the sensor keeps only their low 7 bits.
