@@ -407,5 +407,16 @@ namespace Welvaren.Tests
                 Assert.Throws<ArgumentOutOfRangeException>(() => wb.CreateSmartGainControl(3));
             }
         }
+
+        [Fact]
+        public void SmartGainControl_SteppingHigher_RaisesTheGainEachStep()
+        {
+            var search = MVC5001SAC_GE14.Create("127.0.0.2", Mac).CreateSmartGainControl(0);
+            for (double last = search.CurrentValue; !search.IsDone; last = search.CurrentValue)
+            {
+                search.Higher();
+                Assert.True(search.CurrentValue > last, search.CurrentValue + " after " + last);
+            }
+        }
     }
 }

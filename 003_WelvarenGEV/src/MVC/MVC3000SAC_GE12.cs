@@ -1122,7 +1122,8 @@ namespace Welvaren.GEV.MVC
 
 			/// <summary>
 			/// The search table holds raw analog gains 0..63, followed by 32 more entries built
-			/// from 32..63 with bits 0x70 set. The search walks this table by index.
+			/// from 32..63 with bit 6 (0x40) set, which doubles them. The search walks this table
+			/// by index.
 			/// </summary>
 			static SmartGainControl()
 			{
@@ -1135,7 +1136,7 @@ namespace Welvaren.GEV.MVC
 
 				for (ushort i = 32; i < 64; i++)
 				{
-					rawAnalogGainStates.Add((ushort)(i | 0x70));
+					rawAnalogGainStates.Add((ushort)(i | 0x40));
 				}
 
 				__rawAnalogGains = rawAnalogGainStates.ToArray();

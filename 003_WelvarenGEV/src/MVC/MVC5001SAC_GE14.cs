@@ -1148,11 +1148,11 @@ namespace Welvaren.GEV.MVC
                     rawAnalogGains.Add(gain);
                 }
 
-                // The second segment adds values 32 to 63 with bits 0x70 set, to extend the range
-                // beyond plain codes 0 to 63.
+                // The second segment adds values 32 to 63 with bit 6 (0x40) set, which doubles
+                // them, to extend the range beyond plain codes 0 to 63.
                 for (ushort gain = 32; gain < 64; ++gain)
                 {
-                    rawAnalogGains.Add((ushort)(gain | 0x70));
+                    rawAnalogGains.Add((ushort)(gain | 0x40));
                 }
 
                 __rawAnalogGains = rawAnalogGains.ToArray();
