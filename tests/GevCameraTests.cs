@@ -228,6 +228,25 @@ namespace Welvaren.Tests
             }
         }
 
+        [Theory]
+        [InlineData("MVC3000", "127.0.0.35")]
+        [InlineData("MVC5001", "127.0.0.36")]
+        public void StartGrab_AfterAGrabEndedByItself_StartsAgain(string kind, string ip)
+        {
+            using (var gev = Gev.Open(kind, ip))
+            {
+                var frame = new byte[2 * W * H];
+                gev.StartGrab(1);
+                Assert.Equal(0, gev.QueryFrame(frame, 5000));
+                // Wider frames no longer fit the running grab's buffers, so that grab ends by itself.
+                gev.Set("Width", 2 * W);
+                while (gev.QueryFrame(frame, 500) >= 0)
+                {
+                }
+                Assert.NotEqual(-1, gev.GrabOne(2 * W, H, 8, 8, 8));
+            }
+        }
+
         [Fact]
         public void GrabContinuous_RunsUntilStopGrab()
         {

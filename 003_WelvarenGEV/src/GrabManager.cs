@@ -58,7 +58,7 @@ namespace Welvaren.GEV
 
             ManualResetEvent isQueryReady = new ManualResetEvent(false);
 
-            _taskMgr.CreateTask(0, () =>
+            Task task = _taskMgr.CreateTask(0, () =>
             {
                 bool isStop = false;
                 CyResultEvent[] events = new CyResultEvent[2];
@@ -179,6 +179,8 @@ namespace Welvaren.GEV
                 }
                 finally
                 {
+                    // A grab that ends by itself is over too, so a later StartGrab may begin.
+                    _queryFrame = null;
                     isStop = true;
                     // Set again in finally so that StartGrab's WaitOne cannot hang if setup threw
                     // before the first Set.
@@ -189,7 +191,7 @@ namespace Welvaren.GEV
                         // Gives each pending grab a brief chance to settle before its pinned
                         // buffer is released.
                         events[i].WaitUntilSignaled(1);
-                        gcHandles[i].Free();
+                        if (gcHandles[i].IsAllocated) gcHandles[i].Free();
                     }
 
                     while (validBuffers.Count != 0)
@@ -209,6 +211,8 @@ namespace Welvaren.GEV
             });
 
             isQueryReady.WaitOne();
+            // A grab that failed to start reports its error here.
+            if (_queryFrame == null) task.Wait();
         }
 
         public int QueryFrame(byte[] data, int millisecondTimeout)
