@@ -46,9 +46,12 @@ namespace Welvaren.GEV
             while (_freeMemoryQueue.Count > 0)
             {
                 GlobalMemory gm;
-                // If the dequeue times out, gm is null and Dispose throws.
-                _freeMemoryQueue.TryDequeue(timeout, out gm);
-                gm.Dispose();
+                // A block taken by another thread since the count was read leaves nothing to
+                // dispose.
+                if (_freeMemoryQueue.TryDequeue(timeout, out gm))
+                {
+                    gm.Dispose();
+                }
             }
         }
 
