@@ -157,7 +157,7 @@ namespace Welvaren.GEV
                 return result;
             }
 
-            if ((answersize != 1) && (answer[0] != control[0]))
+            if ((answersize != 1) || (answer[0] != control[0]))
             {
                 return 34;
             }

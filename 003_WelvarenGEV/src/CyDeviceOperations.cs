@@ -79,9 +79,8 @@ namespace Welvaren.GEV
                 return result;
             }
 
-            // 41 is returned only when both the size and the first byte differ from what is
-            // expected.
-            if (size != 2 && response[0] != buffer[0])
+            // 41 is returned when the size or the first byte differs from what is expected.
+            if (size != 2 || response[0] != buffer[0])
             {
                 return 41;
             }

@@ -85,9 +85,9 @@ namespace Welvaren.GEV
             bufferSize = 1;
             result = device.ReceiveAnswer(serialPortIndex, buffer2, ref bufferSize, 0, 0);
             if (result != 0) return result;
-            // The reply is rejected only when both checks fail: the size is not 1 and the echoed
-            // byte differs from the sent address.
-            if (bufferSize != 1 && buffer2[0] != buffer[0]) return CyResult.UNKNOWN_ERROR;
+            // The reply is rejected when either check fails: the size is not 1 or the echoed byte
+            // differs from the sent address.
+            if (bufferSize != 1 || buffer2[0] != buffer[0]) return CyResult.UNKNOWN_ERROR;
 
             return result;
         }

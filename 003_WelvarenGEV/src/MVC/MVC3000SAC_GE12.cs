@@ -126,8 +126,8 @@ namespace Welvaren.GEV.MVC
 				return result;
 			}
 
-			// A reply that echoes the address byte counts as an acknowledgement.
-			if ((qlen != 1) && (aAckReq[0] != aCommandReq[0]))
+			// Only a one-byte reply that echoes the address byte counts as an acknowledgement.
+			if ((qlen != 1) || (aAckReq[0] != aCommandReq[0]))
 			{
 				return (uint)CyResult.CY_RESULT_RS_232_NAK;
 			}

@@ -127,9 +127,9 @@ namespace Welvaren.GEV.MVC
                 return uRes;
             }
 
-            // I2C_ERROR (0x22) is returned only when both conditions hold: the reply length is not
-            // 1 and its first byte does not echo the address.
-            if ((uSize != 1) && (szTemp[0] != pucData[0]))
+            // I2C_ERROR (0x22) is returned when the reply length is not 1 or its first byte does
+            // not echo the address.
+            if ((uSize != 1) || (szTemp[0] != pucData[0]))
             {
                 return 0x22; // Resulte code is I2C_ERROR
             }
