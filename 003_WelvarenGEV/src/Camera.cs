@@ -561,6 +561,7 @@ namespace Welvaren.GEV
 
             if (grabber.Connect(config, 0) != CyResult.OK)
             {
+                grabber.Dispose();
                 throw new InvalidOperationException("Can not open camera.");
             }
 

@@ -307,6 +307,7 @@ namespace Welvaren.GEV
             // library's result code is not kept.
             if (grabber.Connect(config) != 0)
             {
+                grabber.Dispose();
                 throw new InvalidOperationException("Can not open camera.");
             }
 

@@ -505,6 +505,7 @@ namespace Welvaren.GEV.MVC
 			CyGrabber grabber = CyGrabber.Create();
 			if (grabber.Connect(config) != (uint)CyResult.CY_RESULT_OK)
 			{
+				grabber.Dispose();
 				throw new InvalidOperationException("Can not open camera.");
 			}
 

@@ -585,6 +585,7 @@ namespace Welvaren.GEV.MVC
             CyGrabber grabber = CyGrabber.Create();
             if (grabber.Connect(configs, 0) != 0)
             {
+                grabber.Dispose();
                 throw new InvalidOperationException("Can not open camera.");
             }
 
