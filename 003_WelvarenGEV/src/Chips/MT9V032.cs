@@ -66,8 +66,9 @@ namespace Welvaren.GEV.Chips
             offsetx &= 0xFFFE;
             offsety &= 0xFFFE;
 
-            dataBus.Write(0x01, offsety);
-            dataBus.Write(0x02, offsetx);
+            // Column start (0x01) takes the X offset and row start (0x02) the Y offset.
+            dataBus.Write(0x01, offsetx);
+            dataBus.Write(0x02, offsety);
             dataBus.Write(0x03, (UInt16)(height - 1));
             dataBus.Write(0x04, (UInt16)(width - 1));
         }
