@@ -524,7 +524,17 @@ namespace Welvaren.GEV
                             break;
                         }
 
-                        var globalMem = _freeMemoryQueue.GetFreeMemory();
+                        // A free buffer is awaited only until a cancel is asked, so StopGrab returns
+                        // when frames go unread.
+                        GlobalMemory globalMem;
+                        while (!_freeMemoryQueue.TryGetFreeMemory(50, out globalMem) && !queryCancel())
+                        {
+                        }
+                        if (globalMem == null)
+                        {
+                            break;
+                        }
+
                         try
                         {
                             frame = globalMem.Access(
