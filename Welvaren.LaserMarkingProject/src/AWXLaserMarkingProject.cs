@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Windows.Forms;
 
 namespace Welvaren.LaserMarkingProject
 {
@@ -227,8 +226,7 @@ namespace Welvaren.LaserMarkingProject
                     // changed, so a false result can leave the job partly updated.
                     if (result != 0)
                     {
-                        string MsgResult = result == 0 ? "Success" : "Failed";
-                        Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingProject.ChanageContext strNames[{0}]:" + strNames[i] + ",Result:" + MsgResult, i.ToString());
+                        Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingProject.ChanageContext strNames[{0}]:" + strNames[i] + ",Result:Failed", i.ToString());
                         return false;
                     }
                 }

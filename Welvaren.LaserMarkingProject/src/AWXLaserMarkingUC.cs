@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.ComponentModel;
 using System.Drawing;
-using System.Resources;
 
 namespace Welvaren.LaserMarkingProject
 {
@@ -94,7 +93,7 @@ namespace Welvaren.LaserMarkingProject
             {
                 // Starts the program, then polls SmIsRunning up to 100 times at 100 ms, about 10
                 // seconds at most, before hiding its window.
-                System.Diagnostics.Process.Start(exePath);
+                Process.Start(exePath);
                 for (int i = 0; i < 100; i++)
                 {
                     if (awxLaserMarkingControl.SmIsRunning() == 1)
@@ -211,7 +210,7 @@ namespace Welvaren.LaserMarkingProject
                     }
                     else
                     {
-                        System.Threading.Thread.Sleep(100);
+                        Thread.Sleep(100);
                         Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.StartLaserMarking Is Waitting DoInspectionCompleted...");
                         continue;
                     }
@@ -272,8 +271,7 @@ namespace Welvaren.LaserMarkingProject
                     // Stops at the first failure; pairs already applied are not rolled back.
                     if (result != 0)
                     {
-                        string MsgResult = result == 0 ? "Success" : "Failed";
-                        Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.ChanageContext strNames[{0}]:" + strNames[i] + ",Result:" + MsgResult, i.ToString());
+                        Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.ChanageContext strNames[{0}]:" + strNames[i] + ",Result:Failed", i.ToString());
                         return false;
                     }
                 }
@@ -328,10 +326,10 @@ namespace Welvaren.LaserMarkingProject
             try
             {
                 // Counts text entities only, per the constants listed below.
-                int eEntityType = 1;/// Entity type.Defined constants are below -
-                /// ENTITY_ALL - 0 : All entities
-                /// ENTITY_TEXT - 1 : Text entities only
-                /// ENTITY_BARCODE - 2 : Barcode entities only
+                int eEntityType = 1; // Entity type. Defined constants are below -
+                // ENTITY_ALL - 0 : All entities
+                // ENTITY_TEXT - 1 : Text entities only
+                // ENTITY_BARCODE - 2 : Barcode entities only
                 tempResult = awxLaserMarkingControl.SmGetCountEntity(eEntityType);
                 Trace.WriteLine("WELVAREN AOI =====> LaserMarking AWXLaserMarkingUC.GetCountEntity GetCountEntity Result:" + tempResult);
                 return tempResult;
