@@ -94,7 +94,7 @@ namespace Welvaren.Tests
 
         static Thread Worker(SizectorCamera cam)
         {
-            return (Thread)typeof(SizectorCamera).GetField("receiveThead", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cam);
+            return (Thread)typeof(SizectorCamera).GetField("receiveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cam);
         }
 
         /// <summary>The next SizectorCamera.Current connects anew.</summary>

@@ -140,7 +140,7 @@ namespace Welvaren.Cameras.Sizector3D
         /// <summary>
         /// 图像采集线程
         /// </summary>
-        System.Threading.Thread receiveThead;
+        System.Threading.Thread receiveThread;
 
         /// <summary>
         /// 当前采集实例
@@ -305,9 +305,9 @@ namespace Welvaren.Cameras.Sizector3D
             // InitParameters never runs, frames are queued but never processed. A Close before
             // this left the stop flag set, so it is cleared for the new worker.
             isCloseThread = false;
-            receiveThead = new System.Threading.Thread(() => DoingDataThread());
-            receiveThead.Priority = System.Threading.ThreadPriority.AboveNormal;
-            receiveThead.Start();
+            receiveThread = new System.Threading.Thread(() => DoingDataThread());
+            receiveThread.Priority = System.Threading.ThreadPriority.AboveNormal;
+            receiveThread.Start();
             System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitParameters OK");
         }
 
@@ -2877,10 +2877,10 @@ namespace Welvaren.Cameras.Sizector3D
                 ret = false;
                 System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Close failed ");
             }
-            if ((receiveThead != null) && receiveThead.IsAlive)
+            if ((receiveThread != null) && receiveThread.IsAlive)
             {
                 isCloseThread = true;
-                receiveThead.Join(500);
+                receiveThread.Join(500);
             }
             return ret;
         }
