@@ -43,7 +43,7 @@ namespace Welvaren.Cameras.Sizector3D
 
         int currentState = (int)MPSizectorS_DotNet.DeviceStateType.Preview;
 
-        const int imageBuffercCount = 10;
+        const int imageBufferCount = 10;
         int readIndex_image2DColor = 0;
         int writeIndex_image2DColor = 0;
 
@@ -700,8 +700,8 @@ namespace Welvaren.Cameras.Sizector3D
                 // Coefficients are packed ten per head, so i / 10 is the head and i % 10 is the
                 // term index. For example, i = 23 goes to head 2, term 3 (x²). The ring buffer
                 // length is reused here only because it is also ten.
-                int headIndex = i / imageBuffercCount;
-                int index = i % imageBuffercCount;
+                int headIndex = i / imageBufferCount;
+                int index = i % imageBufferCount;
                 if (!Sensor.SetCorrectionParam(headIndex, index, polyParams_f[i]))
                 {
                     System.Diagnostics.Trace.WriteLine(string.Format("WELVAREN AOI ====> SizectorCamera.SetCorrectParamToSensor headIndex:{0}, index:{1}, polyParams_f:{2}", headIndex, index, polyParams_f[i]));
@@ -756,7 +756,7 @@ namespace Welvaren.Cameras.Sizector3D
                 headNumber = 2;
             }
 
-            double[] polyParams = new double[headNumber * imageBuffercCount];
+            double[] polyParams = new double[headNumber * imageBufferCount];
             float[] polyParams_f = new float[polyParams.Length];
 
             try
@@ -854,7 +854,7 @@ namespace Welvaren.Cameras.Sizector3D
                         param = FitPoly(xy_filterdList.ToArray(), z_filterdList.ToArray());
                         // The ten coefficients for this head go to slots headIdx*10 through
                         // headIdx*10+9, the layout that SetCorrectParamToSensor decodes.
-                        System.Array.Copy(param, 0, polyParams, headIdx * imageBuffercCount, imageBuffercCount);
+                        System.Array.Copy(param, 0, polyParams, headIdx * imageBufferCount, imageBufferCount);
                         System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly:" + headIdx);
                     }
                     catch (Exception ex)
@@ -1252,9 +1252,9 @@ namespace Welvaren.Cameras.Sizector3D
                 // The number of unread frames in a ring of 10. For example, write 2 and read 8
                 // give (2 + 10 − 8) % 10 = 4. Equal indices always read as zero, so at most 9
                 // frames can be told apart before the ring looks empty again.
-                int depthCount = (writeIndex_image3DDepth + imageBuffercCount - readIndex_image3DDepth) % imageBuffercCount;
-                int colorCount = (writeIndex_image2DColor + imageBuffercCount - readIndex_image2DColor) % imageBuffercCount;
-                int grayCount = (writeIndex_image2DGray + imageBuffercCount - readIndex_image2DGray) % imageBuffercCount;
+                int depthCount = (writeIndex_image3DDepth + imageBufferCount - readIndex_image3DDepth) % imageBufferCount;
+                int colorCount = (writeIndex_image2DColor + imageBufferCount - readIndex_image2DColor) % imageBufferCount;
+                int grayCount = (writeIndex_image2DGray + imageBufferCount - readIndex_image2DGray) % imageBufferCount;
                 return System.Math.Max(depthCount, System.Math.Max(colorCount, grayCount));
             }
         }
@@ -2145,7 +2145,7 @@ namespace Welvaren.Cameras.Sizector3D
                         image2DGrayList.Clear();
                         image2DGray = new byte[size * 4];
                         image2DGrayList.Add(image2DGray);
-                        for (int i = 1; i < imageBuffercCount; i++)
+                        for (int i = 1; i < imageBufferCount; i++)
                         {
                             byte[] buffer = new byte[size * 4];
                             image2DGrayList.Add(buffer);
@@ -2160,7 +2160,7 @@ namespace Welvaren.Cameras.Sizector3D
                         image2DColorList.Clear();
                         image2DColor = new byte[size * 4];
                         image2DColorList.Add(image2DColor);
-                        for (int i = 1; i < imageBuffercCount; i++)
+                        for (int i = 1; i < imageBufferCount; i++)
                         {
                             byte[] buffer = new byte[size * 4];
                             image2DColorList.Add(buffer);
@@ -2181,7 +2181,7 @@ namespace Welvaren.Cameras.Sizector3D
                             ushortimage3DDepthList.Clear();
                             ushortimage3DDepth = new ushort[size];
                             ushortimage3DDepthList.Add(ushortimage3DDepth);
-                            for (int i = 1; i < imageBuffercCount; i++)
+                            for (int i = 1; i < imageBufferCount; i++)
                             {
                                 ushort[] buffer = new ushort[size];
                                 ushortimage3DDepthList.Add(buffer);
@@ -2200,7 +2200,7 @@ namespace Welvaren.Cameras.Sizector3D
                             image3DDepthList.Clear();
                             image3DDepth = new float[size];
                             image3DDepthList.Add(image3DDepth);
-                            for (int i = 1; i < imageBuffercCount; i++)
+                            for (int i = 1; i < imageBufferCount; i++)
                             {
                                 float[] buffer = new float[size];
                                 image3DDepthList.Add(buffer);
@@ -2630,15 +2630,15 @@ namespace Welvaren.Cameras.Sizector3D
                         // reader never sees a slot that is being filled. A copy that fails and is
                         // caught still advances the index.
                         current.writeIndex_image3DDepth += 1;
-                        current.writeIndex_image3DDepth %= imageBuffercCount;
+                        current.writeIndex_image3DDepth %= imageBufferCount;
 
                         current.CopyColorImage(current.image2DColorList.ElementAt<byte[]>(current.writeIndex_image2DColor), mData);
                         current.writeIndex_image2DColor += 1;
-                        current.writeIndex_image2DColor %= imageBuffercCount;
+                        current.writeIndex_image2DColor %= imageBufferCount;
 
                         current.CopyGrayImage(current.image2DGrayList.ElementAt<byte[]>(current.writeIndex_image2DGray), mData);
                         current.writeIndex_image2DGray += 1;
-                        current.writeIndex_image2DGray %= imageBuffercCount;
+                        current.writeIndex_image2DGray %= imageBufferCount;
                     }
                     else
                     {
@@ -2651,15 +2651,15 @@ namespace Welvaren.Cameras.Sizector3D
                             current.CopyDepthImageBinning(current.image3DDepthList.ElementAt<float[]>(current.writeIndex_image3DDepth), mData);
                         }
                         current.writeIndex_image3DDepth += 1;
-                        current.writeIndex_image3DDepth %= imageBuffercCount;
+                        current.writeIndex_image3DDepth %= imageBufferCount;
 
                         current.CopyColorImageBinning(current.image2DColorList.ElementAt<byte[]>(current.writeIndex_image2DColor), mData);
                         current.writeIndex_image2DColor += 1;
-                        current.writeIndex_image2DColor %= imageBuffercCount;
+                        current.writeIndex_image2DColor %= imageBufferCount;
 
                         current.CopyGrayImageBinning(current.image2DGrayList.ElementAt<byte[]>(current.writeIndex_image2DGray), mData);
                         current.writeIndex_image2DGray += 1;
-                        current.writeIndex_image2DGray %= imageBuffercCount;
+                        current.writeIndex_image2DGray %= imageBufferCount;
                     }
                     current.TriggerTime.Stop();
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread copy 2X 2D + 3D SumTime:" + current.TriggerTime.ElapsedMilliseconds);
@@ -3020,7 +3020,7 @@ namespace Welvaren.Cameras.Sizector3D
                     timeWatcherCopyFrame.Restart();
                     System.Array.Copy(image2DColorList.ElementAt<byte[]>(readIndex_image2DColor), buffer, image2DGray.Length);
                     readIndex_image2DColor++;
-                    readIndex_image2DColor %= imageBuffercCount;
+                    readIndex_image2DColor %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
@@ -3054,7 +3054,7 @@ namespace Welvaren.Cameras.Sizector3D
                     timeWatcherCopyFrame.Restart();
                     System.Array.Copy(image2DGrayList.ElementAt<byte[]>(readIndex_image2DGray), buffer, image2DGray.Length);
                     readIndex_image2DGray++;
-                    readIndex_image2DGray %= imageBuffercCount;
+                    readIndex_image2DGray %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage  Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
@@ -3113,7 +3113,7 @@ namespace Welvaren.Cameras.Sizector3D
                         }
                     });
                     readIndex_image3DDepth += 1;
-                    readIndex_image3DDepth %= imageBuffercCount;
+                    readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
@@ -3173,7 +3173,7 @@ namespace Welvaren.Cameras.Sizector3D
                         }
                     });
                     readIndex_image3DDepth += 1;
-                    readIndex_image3DDepth %= imageBuffercCount;
+                    readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
@@ -3226,7 +3226,7 @@ namespace Welvaren.Cameras.Sizector3D
                         }
                     });
                     readIndex_image3DDepth += 1;
-                    readIndex_image3DDepth %= imageBuffercCount;
+                    readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
@@ -3290,7 +3290,7 @@ namespace Welvaren.Cameras.Sizector3D
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer  readIndex_image3DDepth data[100,100]: " + ushortimage3DDepthList.ElementAt<ushort[]>(readIndex_image3DDepth)[100 * iImageWidth + 100]);
 
                     readIndex_image3DDepth += 1;
-                    readIndex_image3DDepth %= imageBuffercCount;
+                    readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
                     System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
