@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using MPSizectorS_DotNet;
@@ -41,7 +40,7 @@ namespace Welvaren.Cameras.Sizector3D
         int nextTriggerEnabled = 0;
         bool nextGoEnabled = false;
 
-        int currentState = (int)MPSizectorS_DotNet.DeviceStateType.Preview;
+        int currentState = (int)DeviceStateType.Preview;
 
         const int imageBufferCount = 10;
         int readIndex_image2DColor = 0;
@@ -103,9 +102,9 @@ namespace Welvaren.Cameras.Sizector3D
         private uint paramEdgeSuppressLevel = 50;
 
         Stopwatch timeWatcher = new Stopwatch();
-        Stopwatch TriggerTime = new System.Diagnostics.Stopwatch();
+        Stopwatch TriggerTime = new Stopwatch();
 
-        Stopwatch TriggerTimeDataHandler = new System.Diagnostics.Stopwatch();
+        Stopwatch TriggerTimeDataHandler = new Stopwatch();
         Stopwatch timeWatcherCopyFrame = new Stopwatch();
 
         int version = 1;
@@ -140,12 +139,12 @@ namespace Welvaren.Cameras.Sizector3D
         /// <summary>
         /// 图像采集线程
         /// </summary>
-        System.Threading.Thread receiveThread;
+        Thread receiveThread;
 
         /// <summary>
         /// 当前采集实例
         /// </summary>
-        public static System.Object sizectorCameraLock = new System.Object();
+        public static object sizectorCameraLock = new object();
 
         private static int index = 0;
 
@@ -231,13 +230,13 @@ namespace Welvaren.Cameras.Sizector3D
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitCamera Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitCamera Exception:" + ex);
             }
         }
 
         public bool InitGPU(bool enbleGPU, int gpuID)
         {
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU Start gpuID: " + gpuID);
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU Start gpuID: " + gpuID);
 
             if (enbleGPU)
             {
@@ -250,14 +249,14 @@ namespace Welvaren.Cameras.Sizector3D
                         Utils.InitGpu(gpuID, true);
                         isInitGPU = true;
                     }
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU Utils.InitGpu OK ");
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU Utils.InitGpu OK ");
                 }
                 catch (Exception ex)
                 {
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU Utils.InitGpu Exception: " + ex);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU Utils.InitGpu Exception: " + ex);
                 }
             }
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU End ");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitGPU End ");
             return isInitGPU;
         }
 
@@ -297,18 +296,18 @@ namespace Welvaren.Cameras.Sizector3D
             // Both calibration files sit in the folder named by the HLAOI_ROOT environment
             // variable. If that variable is unset, ExpandEnvironmentVariables leaves the text
             // unchanged.
-            correctFileName = System.Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams.p";
-            correctFileName2 = System.Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams2.p";
+            correctFileName = Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams.p";
+            correctFileName2 = Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams2.p";
             LoadCorrectParams(correctFileName, correctFileName2);
 
             // The worker thread starts only after a successful open, and only here. If
             // InitParameters never runs, frames are queued but never processed. A Close before
             // this left the stop flag set, so it is cleared for the new worker.
             isCloseThread = false;
-            receiveThread = new System.Threading.Thread(() => DoingDataThread());
-            receiveThread.Priority = System.Threading.ThreadPriority.AboveNormal;
+            receiveThread = new Thread(() => DoingDataThread());
+            receiveThread.Priority = ThreadPriority.AboveNormal;
             receiveThread.Start();
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitParameters OK");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitParameters OK");
         }
 
         /// <summary>
@@ -495,7 +494,7 @@ namespace Welvaren.Cameras.Sizector3D
 
             if (correctFileName == "")
             {
-                correctFileName = System.Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams.p";
+                correctFileName = Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams.p";
             }
             if (System.IO.File.Exists(correctFileName) == true)
             {
@@ -562,7 +561,7 @@ namespace Welvaren.Cameras.Sizector3D
 
             if (correctFileName2 == "")
             {
-                correctFileName2 = System.Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams2.p";
+                correctFileName2 = Environment.ExpandEnvironmentVariables("%HLAOI_ROOT%") + "\\CorrectParams2.p";
             }
             if (System.IO.File.Exists(correctFileName2) == true)
             {
@@ -621,7 +620,7 @@ namespace Welvaren.Cameras.Sizector3D
             int closestSum = int.MaxValue;
             if (poseCorrectParams == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.GetPosCorrectParam poseCorrectParams Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.GetPosCorrectParam poseCorrectParams Is Null");
                 return null;
             }
 
@@ -694,7 +693,7 @@ namespace Welvaren.Cameras.Sizector3D
                 return;
             }
 
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.SetCorrectParamToSensor Start");
+            Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.SetCorrectParamToSensor Start");
             for (int i = 0; i < polyParams_f.Length; i++)
             {
                 // Coefficients are packed ten per head, so i / 10 is the head and i % 10 is the
@@ -704,34 +703,34 @@ namespace Welvaren.Cameras.Sizector3D
                 int index = i % imageBufferCount;
                 if (!Sensor.SetCorrectionParam(headIndex, index, polyParams_f[i]))
                 {
-                    System.Diagnostics.Trace.WriteLine(string.Format("WELVAREN AOI ====> SizectorCamera.SetCorrectParamToSensor headIndex:{0}, index:{1}, polyParams_f:{2}", headIndex, index, polyParams_f[i]));
+                    Trace.WriteLine(string.Format("WELVAREN AOI ====> SizectorCamera.SetCorrectParamToSensor headIndex:{0}, index:{1}, polyParams_f:{2}", headIndex, index, polyParams_f[i]));
                 }
             }
             // Correction mode is set only after every coefficient has been written, so the sensor
             // switches correction on with the new table loaded. Coefficients that fail to write
             // are logged and skipped, and the mode is still set.
             Sensor.CorrectionMode = 170;
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.SetCorrectParamToSensor End");
+            Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.SetCorrectParamToSensor End");
         }
 
         public void CorrectDistortion(int posX, int posY)
         {
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.CorrectDistortion Start");
+            Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.CorrectDistortion Start");
             // Firmware below 14 throws instead of returning. The caller must catch this.
             if (Sensor.CurrentDeviceInfo.FWVersion < 14)
             {
-                throw new System.InvalidOperationException("WELVAREN AOI ====> SizectorCamera.CorrectDistortion Device firmware not support!");
+                throw new InvalidOperationException("WELVAREN AOI ====> SizectorCamera.CorrectDistortion Device firmware not support!");
             }
 
             if (EnableCorrect == false)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion EnableCorrect Is Fales");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion EnableCorrect Is Fales");
                 return;
             }
 
             if (poseCorrectParams == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion poseCorrectParams Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion poseCorrectParams Is Null");
                 poseCorrectParams = new List<KeyValuePair<int[], float[]>>();
             }
 
@@ -766,7 +765,7 @@ namespace Welvaren.Cameras.Sizector3D
                 // settings, so that no frame is produced with a partly changed setup. The 1 ms
                 // pause gives the hold time to take effect.
                 Sensor.HoldState = 1;
-                System.Threading.Thread.Sleep(1);
+                Thread.Sleep(1);
                 // Correction is switched off during sampling so the fit sees raw, uncorrected
                 // heights.
                 Sensor.CorrectionMode = 0x0000;
@@ -795,7 +794,7 @@ namespace Welvaren.Cameras.Sizector3D
                         throw new TimeoutException("Snap timeout!");
                     }
                     var dataFrame_managedFloat3D = dataFrame.ToManagedFloat3D();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion headIdx:" + headIdx);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion headIdx:" + headIdx);
                     List<double[]> xyList = new List<double[]>();
                     List<double> zList = new List<double>();
                     List<double[]> xy_filterdList = new List<double[]>();
@@ -830,7 +829,7 @@ namespace Welvaren.Cameras.Sizector3D
                     // The first fit runs on all sampled points. Its only use is to reject points
                     // far from the surface before the second fit.
                     double[] param = FitPoly(xyList.ToArray(), zList.ToArray());
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly points number before filter:" + xyList.Count);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly points number before filter:" + xyList.Count);
                     // The outlier band scales with the device X range per pixel. For example, XMax
                     // 60 and w 1000 give zoom = 60 / 600 = 0.1, so points farther than 5 from the
                     // first fit are dropped before refitting.
@@ -850,12 +849,12 @@ namespace Welvaren.Cameras.Sizector3D
                     }
                     try
                     {
-                        System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly points number after filter:" + xy_filterdList.Count);
+                        Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly points number after filter:" + xy_filterdList.Count);
                         param = FitPoly(xy_filterdList.ToArray(), z_filterdList.ToArray());
                         // The ten coefficients for this head go to slots headIdx*10 through
                         // headIdx*10+9, the layout that SetCorrectParamToSensor decodes.
-                        System.Array.Copy(param, 0, polyParams, headIdx * imageBufferCount, imageBufferCount);
-                        System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly:" + headIdx);
+                        Array.Copy(param, 0, polyParams, headIdx * imageBufferCount, imageBufferCount);
+                        Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly:" + headIdx);
                     }
                     catch (Exception ex)
                     {
@@ -881,7 +880,7 @@ namespace Welvaren.Cameras.Sizector3D
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion Exception:" + ex);
             }
             finally
             {
@@ -894,7 +893,7 @@ namespace Welvaren.Cameras.Sizector3D
                 Sensor.DataOutMode = orgDataOutMode;
                 Sensor.TriggerSource = orgTriggerSource;
             }
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion End");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion End");
         }
 
         /// <summary>
@@ -911,12 +910,12 @@ namespace Welvaren.Cameras.Sizector3D
                 SetCorrectParamToSensor(GetPosCorrectParam(posX, posY, out index));
                 if (index != -1)
                 {
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Correcting used param index:" + index);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Correcting used param index:" + index);
                 }
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Correcting Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Correcting Exception:" + ex);
             }
         }
 
@@ -943,7 +942,7 @@ namespace Welvaren.Cameras.Sizector3D
                 {
                     Sensor.LoadDefaultSettings();
                 }
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
                 Close();
 
                 int count = image2DGrayList.Count();
@@ -1043,12 +1042,12 @@ namespace Welvaren.Cameras.Sizector3D
             int i = 0;
             // Waits while the device is busy or exposing, up to 40 × 50 ms = 2 s, then 50 ms more
             // before returning.
-            while ((Sensor.DeviceState == MPSizectorS_DotNet.DeviceStateType.Busy || Sensor.DeviceState == MPSizectorS_DotNet.DeviceStateType.Exposing) && i++ < 40)
+            while ((Sensor.DeviceState == DeviceStateType.Busy || Sensor.DeviceState == DeviceStateType.Exposing) && i++ < 40)
             {
-                System.Threading.Thread.Sleep(50);
+                Thread.Sleep(50);
             }
 
-            System.Threading.Thread.Sleep(50);
+            Thread.Sleep(50);
 
         }
 
@@ -1255,7 +1254,7 @@ namespace Welvaren.Cameras.Sizector3D
                 int depthCount = (writeIndex_image3DDepth + imageBufferCount - readIndex_image3DDepth) % imageBufferCount;
                 int colorCount = (writeIndex_image2DColor + imageBufferCount - readIndex_image2DColor) % imageBufferCount;
                 int grayCount = (writeIndex_image2DGray + imageBufferCount - readIndex_image2DGray) % imageBufferCount;
-                return System.Math.Max(depthCount, System.Math.Max(colorCount, grayCount));
+                return Math.Max(depthCount, Math.Max(colorCount, grayCount));
             }
         }
 
@@ -1375,19 +1374,19 @@ namespace Welvaren.Cameras.Sizector3D
         /// </summary>
         public bool SoftTriggerOneOnce()
         {
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce Start");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce Start");
             if (IsStartScan == false)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce IsStartScan = false");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce IsStartScan = false");
                 return false;
             }
             if (Sensor != null)
             {
                 var b = Sensor.FireSoftwareTrigger();
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce FireSoftwareTrigger = " + b);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce FireSoftwareTrigger = " + b);
                 return b;
             }
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce End");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.SoftTriggerOneOnce End");
             return false;
         }
 
@@ -1727,25 +1726,25 @@ namespace Welvaren.Cameras.Sizector3D
             {
                 // 过滤指定信息
 
-                if (MPSizectorS_DotNet.Utils.FilterLog(Log, true, false, false, false, false, false, false) != null)
+                if (Utils.FilterLog(Log, true, false, false, false, false, false, false) != null)
                 {
                     // 响应相关Log
-                    string strFilteredMessage = MPSizectorS_DotNet.Utils.FilterLog(Log, true, false, false, false, false, false, false);
+                    string strFilteredMessage = Utils.FilterLog(Log, true, false, false, false, false, false, false);
 
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LogHandler:" + strFilteredMessage);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LogHandler:" + strFilteredMessage);
 
                     // Under-exposure is taken from the log text. The flag is only ever set here
                     // and stays true until a caller clears it.
                     if (strFilteredMessage.IndexOf("Device UnderExposure") != -1)
                     {
                         IsUnderExposure = true;
-                        System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LogHandler IsUnderExposure = true");
+                        Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.LogHandler IsUnderExposure = true");
                     }
                 }
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera. LogHandler Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera. LogHandler Exception:" + ex);
             }
         }
 
@@ -1754,37 +1753,37 @@ namespace Welvaren.Cameras.Sizector3D
         /// 状态切换处理
         /// </summary>
         /// <param name="DeviceState"></param>
-        void DeviceStateChangeHandler(MPSizectorS_DotNet.DeviceStateType DeviceState)
+        void DeviceStateChangeHandler(DeviceStateType DeviceState)
         {
             try
             {
-                if (DeviceState == MPSizectorS_DotNet.DeviceStateType.Exposing)
+                if (DeviceState == DeviceStateType.Exposing)
                 {
-                    CameraState = (int)MPSizectorS_DotNet.DeviceStateType.Exposing;
+                    CameraState = (int)DeviceStateType.Exposing;
                 }
                 // Busy also allows the next move.
-                if (DeviceState == MPSizectorS_DotNet.DeviceStateType.Busy)
+                if (DeviceState == DeviceStateType.Busy)
                 {
-                    CameraState = (int)MPSizectorS_DotNet.DeviceStateType.Busy;
+                    CameraState = (int)DeviceStateType.Busy;
                     NextGoEnabled = true;
                 }
-                if (DeviceState == MPSizectorS_DotNet.DeviceStateType.Calibrating)
+                if (DeviceState == DeviceStateType.Calibrating)
                 {
-                    CameraState = (int)MPSizectorS_DotNet.DeviceStateType.Calibrating;
+                    CameraState = (int)DeviceStateType.Calibrating;
                 }
-                if (DeviceState == MPSizectorS_DotNet.DeviceStateType.None)
+                if (DeviceState == DeviceStateType.None)
                 {
-                    CameraState = (int)MPSizectorS_DotNet.DeviceStateType.None;
+                    CameraState = (int)DeviceStateType.None;
                 }
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DeviceStateChangeHandler Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DeviceStateChangeHandler Exception:" + ex);
             }
         }
 
         // 设备Head状态
-        void HeadPackHandler(MPSizectorS_DotNet.HeadPackStructType HeadPack)
+        void HeadPackHandler(HeadPackStructType HeadPack)
         {
             // 此处处理设备HeadPack数据
         }
@@ -1835,7 +1834,7 @@ namespace Welvaren.Cameras.Sizector3D
             int width = mData.FrameInfo.DataInfo.XPixResolution;
             int height = mData.FrameInfo.DataInfo.YPixResolution;
 
-            System.Diagnostics.Stopwatch allWatch = new System.Diagnostics.Stopwatch();
+            Stopwatch allWatch = new Stopwatch();
             allWatch.Restart();
 
             try
@@ -1849,12 +1848,12 @@ namespace Welvaren.Cameras.Sizector3D
                         Utils.PostProcessFiltrate(mData, FiltrateWinSize, FiltrateNeighborCloseLevel, FiltrateNeighborNumLevel, UseGpu, GpuGridSize, GpuBlockSize, FiltrateMendPointOnly);
                     }
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage front PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FiltrateCount:" + FiltrateCount);
+                    Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage front PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FiltrateCount:" + FiltrateCount);
 
                     timeWatcher.Restart();
                     Utils.PostProcessRemoveBurrs(mData, paramWinSize, paramWinSize2, paramSlopeLevel, paramNeighborCloseLevel, paramNeighborNumLevel, paramEdgeSuppressLevel, UseGpu, GpuGridSize, GpuBlockSize);
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage RemoveBurrs time:" + timeWatcher.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage RemoveBurrs time:" + timeWatcher.ElapsedMilliseconds);
 
                     timeWatcher.Restart();
                     for (int i = 0; i < mendCount; i++)
@@ -1862,7 +1861,7 @@ namespace Welvaren.Cameras.Sizector3D
                         Utils.PostProcessMend(mData, mendParamWinSize, mendMethod, UseGpu, GpuGridSize, GpuBlockSize, 3);
                     }
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage Mend time:" + timeWatcher.ElapsedMilliseconds + ",mendCount:" + mendCount);
+                    Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage Mend time:" + timeWatcher.ElapsedMilliseconds + ",mendCount:" + mendCount);
 
                     timeWatcher.Restart();
                     for (int i = 0; i < FiltrateCount; i++)
@@ -1870,7 +1869,7 @@ namespace Welvaren.Cameras.Sizector3D
                         Utils.PostProcessFiltrate(mData, FiltrateWinSize, FiltrateNeighborCloseLevel, FiltrateNeighborNumLevel, UseGpu, GpuGridSize, GpuBlockSize, FiltrateMendPointOnly);
                     }
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FiltrateCount:" + FiltrateCount);
+                    Trace.WriteLine("WELVAREN AOI ===> SizectorCamera.CopyDepthImage PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FiltrateCount:" + FiltrateCount);
                 }
 
                 var sourceImage = mData.Z;
@@ -1969,14 +1968,14 @@ namespace Welvaren.Cameras.Sizector3D
                     }
                 }
                 timeWatcher.Stop();
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage time:" + timeWatcher.ElapsedMilliseconds);
+                Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage time:" + timeWatcher.ElapsedMilliseconds);
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Exception:" + ex);
             }
             allWatch.Stop();
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Sumtime:" + allWatch.ElapsedMilliseconds);
+            Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Sumtime:" + allWatch.ElapsedMilliseconds);
         }
 
         /// <summary>
@@ -1995,12 +1994,12 @@ namespace Welvaren.Cameras.Sizector3D
             // / 3 = 683.
             int width = (mData.FrameInfo.DataInfo.XPixResolution + version - 1) / version;
             int height = (mData.FrameInfo.DataInfo.YPixResolution + version - 1) / version;
-            System.Diagnostics.Stopwatch allWatch = new System.Diagnostics.Stopwatch();
+            Stopwatch allWatch = new Stopwatch();
             allWatch.Restart();
 
             try
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning Start");
+                Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning Start");
                 //处理图像
                 if (EnableMend)
                 {
@@ -2011,12 +2010,12 @@ namespace Welvaren.Cameras.Sizector3D
                         Utils.PostProcessFiltrate(mData, FiltrateWinSize, FiltrateNeighborCloseLevel, FiltrateNeighborNumLevel, UseGpu, GpuGridSize, GpuBlockSize, FiltrateMendPointOnly);
                     }
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning front PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FrontFiltrateCount:" + FiltrateCount);
+                    Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning front PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FrontFiltrateCount:" + FiltrateCount);
 
                     timeWatcher.Restart();
                     Utils.PostProcessRemoveBurrs(mData, paramWinSize, paramWinSize2, paramSlopeLevel, paramNeighborCloseLevel, paramNeighborNumLevel, paramEdgeSuppressLevel, UseGpu, GpuGridSize, GpuBlockSize);
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImageSizectorCamera.CopyDepthImageBinning RemoveBurrs time:" + timeWatcher.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> CopyImageSizectorCamera.CopyDepthImageBinning RemoveBurrs time:" + timeWatcher.ElapsedMilliseconds);
 
                     timeWatcher.Restart();
                     for (int i = 0; i < mendCount; i++)
@@ -2024,7 +2023,7 @@ namespace Welvaren.Cameras.Sizector3D
                         Utils.PostProcessMend(mData, mendParamWinSize, mendMethod, UseGpu, GpuGridSize, GpuBlockSize, 3);
                     }
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning Mend time:" + timeWatcher.ElapsedMilliseconds + ",mendCount:" + mendCount);
+                    Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning Mend time:" + timeWatcher.ElapsedMilliseconds + ",mendCount:" + mendCount);
 
                     timeWatcher.Restart();
                     for (int i = 0; i < FiltrateCount; i++)
@@ -2032,7 +2031,7 @@ namespace Welvaren.Cameras.Sizector3D
                         Utils.PostProcessFiltrate(mData, FiltrateWinSize, FiltrateNeighborCloseLevel, FiltrateNeighborNumLevel, UseGpu, GpuGridSize, GpuBlockSize, FiltrateMendPointOnly);
                     }
                     timeWatcher.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FiltrateCount:" + FiltrateCount);
+                    Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning PostProcessFiltrate time:" + timeWatcher.ElapsedMilliseconds + ",FiltrateCount:" + FiltrateCount);
                 }
 
                 var sourceImage = mData.Z;
@@ -2103,22 +2102,22 @@ namespace Welvaren.Cameras.Sizector3D
                     }
                 }
                 timeWatcher.Stop();
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning time:" + timeWatcher.ElapsedMilliseconds);
+                Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning time:" + timeWatcher.ElapsedMilliseconds);
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Exception:" + ex);
             }
             allWatch.Stop();
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Sum time:" + allWatch.ElapsedMilliseconds);
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning End");
+            Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImage Sum time:" + allWatch.ElapsedMilliseconds);
+            Trace.WriteLine("WELVAREN AOI ========> CopyImage SizectorCamera.CopyDepthImageBinning End");
         }
 
         public unsafe void InitImageNew(UnmanagedDataFrameFixZMapSimpleStruct mData)
         {
             if (mData.Data == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.InitImage mData.Data Is Null");
+                Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.InitImage mData.Data Is Null");
                 return;
             }
 
@@ -2176,8 +2175,8 @@ namespace Welvaren.Cameras.Sizector3D
                     {
                         if (ushortimage3DDepth == null || ushortimage3DDepth.Length != size)
                         {
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth width :" + width + ",height:" + height);
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth Size:" + size);
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth width :" + width + ",height:" + height);
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth Size:" + size);
                             ushortimage3DDepthList.Clear();
                             ushortimage3DDepth = new ushort[size];
                             ushortimage3DDepthList.Add(ushortimage3DDepth);
@@ -2195,8 +2194,8 @@ namespace Welvaren.Cameras.Sizector3D
                     {
                         if (image3DDepth == null || image3DDepth.Length != size)
                         {
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth width :" + width + ",height:" + height);
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth");
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth width :" + width + ",height:" + height);
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth");
                             image3DDepthList.Clear();
                             image3DDepth = new float[size];
                             image3DDepthList.Add(image3DDepth);
@@ -2215,7 +2214,7 @@ namespace Welvaren.Cameras.Sizector3D
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  Exception:" + ex);
             }
         }
 
@@ -2223,7 +2222,7 @@ namespace Welvaren.Cameras.Sizector3D
         {
             if (mData.Data == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.InitImage mData.Data Is Null");
+                Trace.WriteLine("WELVAREN AOI ====> SizectorCamera.InitImage mData.Data Is Null");
                 return;
             }
 
@@ -2382,8 +2381,8 @@ namespace Welvaren.Cameras.Sizector3D
                     {
                         if (ushortimage3DDepth == null || ushortimage3DDepth.Length != size)
                         {
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth width :" + width + ",height:" + height);
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth Size:" + size);
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth width :" + width + ",height:" + height);
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  ushortimage3DDepth Size:" + size);
                             ushortimage3DDepthList.Clear();
                             ushortimage3DDepth = new ushort[size];
                             ushortimage3DDepthList.Add(ushortimage3DDepth);
@@ -2455,8 +2454,8 @@ namespace Welvaren.Cameras.Sizector3D
                     {
                         if (image3DDepth == null || image3DDepth.Length != size)
                         {
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth width :" + width + ",height:" + height);
-                            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth");
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth width :" + width + ",height:" + height);
+                            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  image3DDepth");
                             image3DDepthList.Clear();
                             image3DDepth = new float[size];
                             image3DDepthList.Add(image3DDepth);
@@ -2528,7 +2527,7 @@ namespace Welvaren.Cameras.Sizector3D
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.InitImage  Exception:" + ex);
             }
         }
 
@@ -2554,7 +2553,7 @@ namespace Welvaren.Cameras.Sizector3D
         /// </summary>
         public static void DoingDataThread()
         {
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread  Start");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread  Start");
             // isCloseThread is static. Once Close sets it, this worker exits and no worker
             // restarts until InitParameters clears it and starts a new one.
             while (isCloseThread.Equals(false))
@@ -2579,9 +2578,9 @@ namespace Welvaren.Cameras.Sizector3D
                 // trigger. The next trigger is allowed first so the caller can move on.
                 if (current.EnableCorrect)
                 {
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread  NextTriggerEnabled = true");
+                    Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread  NextTriggerEnabled = true");
                     current.NextTriggerEnabled = true;
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread CorrectDistortion Position(X,Y): " + current.PositionX + "," + current.PositionY + ",FrameIndex=" + current.FrameIndex);
+                    Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread CorrectDistortion Position(X,Y): " + current.PositionX + "," + current.PositionY + ",FrameIndex=" + current.FrameIndex);
                     current.TriggerTime.Restart();
                     try
                     {
@@ -2589,13 +2588,13 @@ namespace Welvaren.Cameras.Sizector3D
                     }
                     catch (Exception ex)
                     {
-                        System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread CorrectDistortion Exception" + ex);
+                        Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread CorrectDistortion Exception" + ex);
                     }
                     current.TriggerTime.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread CorrectDistortion time: " + current.TriggerTime.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread CorrectDistortion time: " + current.TriggerTime.ElapsedMilliseconds);
                 }
 
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread queueDataFrame.Count =" + queueDataFrame.Count);
+                Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread queueDataFrame.Count =" + queueDataFrame.Count);
                 UnmanagedDataFrameUndefinedStruct DataFrame;
                 current.TriggerTime.Restart();
                 lock (sizectorCameraLock)
@@ -2617,7 +2616,7 @@ namespace Welvaren.Cameras.Sizector3D
                     // value takes the binning path, which subsamples.
                     if (current.Version == 1)
                     {
-                        System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread HeightDataType:" + current.HeightDataType);
+                        Trace.WriteLine("WELVAREN AOI ========>SizectorCamera.DoingDataThread HeightDataType:" + current.HeightDataType);
                         if (current.HeightDataType.Equals(0))
                         {
                             current.CopyDepthImage(current.ushortimage3DDepthList.ElementAt<ushort[]>(current.writeIndex_image3DDepth), mData);
@@ -2662,18 +2661,18 @@ namespace Welvaren.Cameras.Sizector3D
                         current.writeIndex_image2DGray %= imageBufferCount;
                     }
                     current.TriggerTime.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread copy 2X 2D + 3D SumTime:" + current.TriggerTime.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread copy 2X 2D + 3D SumTime:" + current.TriggerTime.ElapsedMilliseconds);
                 }
                 catch (Exception ex)
                 {
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread copy 2X 2D + 3D Exception:" + ex);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread copy 2X 2D + 3D Exception:" + ex);
                 }
                 // Frees the unmanaged copy made by GetCopy in ReceiveDataThread. This runs even
                 // when processing threw, so every queued frame is released exactly once.
                 DataFrame.DestroyCopy();
 
             }
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread  End");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.DoingDataThread  End");
         }
 
         /// <summary>
@@ -2714,7 +2713,7 @@ namespace Welvaren.Cameras.Sizector3D
 
             }
             TriggerTimeDataHandler.Stop();
-            System.Diagnostics.Trace.WriteLine("Welvaren AOI ===>ReceiveDataThread TriggerTimeDataHandler time:" + TriggerTimeDataHandler.ElapsedMilliseconds);
+            Trace.WriteLine("Welvaren AOI ===>ReceiveDataThread TriggerTimeDataHandler time:" + TriggerTimeDataHandler.ElapsedMilliseconds);
         }
 
         /// <summary>
@@ -2786,7 +2785,7 @@ namespace Welvaren.Cameras.Sizector3D
             catch (Exception ex)
             {
                 ret = false;
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Open Exception:" + ex);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Open Exception:" + ex);
             }
             return ret;
         }
@@ -2804,7 +2803,7 @@ namespace Welvaren.Cameras.Sizector3D
             // 打开设备
             if (!Sensor.Open(DeviceInfo))
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Sensor.Open Is False");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Sensor.Open Is False");
                 return false;
             }
 
@@ -2818,19 +2817,19 @@ namespace Welvaren.Cameras.Sizector3D
             }
 
             // 检查SDK与设备兼容性
-            if (Sensor.CurrentDeviceInfo.MinimumSDKVersion > MPSizectorS_DotNet.MPSizectorS.GetSDKVersion())
+            if (Sensor.CurrentDeviceInfo.MinimumSDKVersion > MPSizectorS.GetSDKVersion())
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Device required minimum SDK version is higher than current SDK version. Please use new version of SDK.");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Device required minimum SDK version is higher than current SDK version. Please use new version of SDK.");
             }
 
             // 处理设备打开失败
             if (Sensor.DeviceState == DeviceStateType.None)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Device connection failed.");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Device connection failed.");
                 return false;
             }
 
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Device connection OK.");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.OpenDevice Device connection OK.");
             return true;
         }
 
@@ -2869,13 +2868,13 @@ namespace Welvaren.Cameras.Sizector3D
             // 检查设备是否关闭
             if (Sensor.DeviceState == DeviceStateType.None)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Close SizectorCamera.Close succeed");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Close SizectorCamera.Close succeed");
                 Sensor = null;
             }
             else
             {
                 ret = false;
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Close failed ");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.Close failed ");
             }
             if ((receiveThread != null) && receiveThread.IsAlive)
             {
@@ -2970,13 +2969,13 @@ namespace Welvaren.Cameras.Sizector3D
         /// </summary>
         public bool SoftTrigger()
         {
-            settings.BasicSetings.TriggerSource = MPSizectorS_DotNet.TriggerSourceType.SoftwareTrigger;
+            settings.BasicSetings.TriggerSource = TriggerSourceType.SoftwareTrigger;
             ConfigureParameter();
             return true;
         }
         public bool KeepRunning()
         {
-            settings.BasicSetings.TriggerSource = MPSizectorS_DotNet.TriggerSourceType.KeepRunning;
+            settings.BasicSetings.TriggerSource = TriggerSourceType.KeepRunning;
             ConfigureParameter();
             return true;
         }
@@ -2988,11 +2987,11 @@ namespace Welvaren.Cameras.Sizector3D
         {
             if (IOIndex == 0)
             {
-                settings.BasicSetings.TriggerSource = MPSizectorS_DotNet.TriggerSourceType.INTrigger0;
+                settings.BasicSetings.TriggerSource = TriggerSourceType.INTrigger0;
             }
             else
             {
-                settings.BasicSetings.TriggerSource = MPSizectorS_DotNet.TriggerSourceType.INTrigger1;
+                settings.BasicSetings.TriggerSource = TriggerSourceType.INTrigger1;
             }
             ConfigureParameter();
             return true;
@@ -3003,12 +3002,12 @@ namespace Welvaren.Cameras.Sizector3D
             int ret = 0;
             if (buffer == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage buffer Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage buffer Is Null");
                 return ret;
             }
             if (image2DColorList.Count == 0)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage image2DColor Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage image2DColor Is Null");
                 return ret;
             }
             try
@@ -3018,19 +3017,19 @@ namespace Welvaren.Cameras.Sizector3D
                 if (readIndex_image2DColor != writeIndex_image2DColor)
                 {
                     timeWatcherCopyFrame.Restart();
-                    System.Array.Copy(image2DColorList.ElementAt<byte[]>(readIndex_image2DColor), buffer, image2DGray.Length);
+                    Array.Copy(image2DColorList.ElementAt<byte[]>(readIndex_image2DColor), buffer, image2DGray.Length);
                     readIndex_image2DColor++;
                     readIndex_image2DColor %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
                     ret = 1;
                 }
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage readIndex_image2DColor: " + readIndex_image2DColor + ",writeIndex_image2DColor:" + writeIndex_image2DColor);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage readIndex_image2DColor: " + readIndex_image2DColor + ",writeIndex_image2DColor:" + writeIndex_image2DColor);
             }
             catch (Exception exception)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage Exception:" + exception);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DColorImage Exception:" + exception);
             }
             return ret;
         }
@@ -3039,12 +3038,12 @@ namespace Welvaren.Cameras.Sizector3D
             int ret = 0;
             if (buffer == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage buffer Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage buffer Is Null");
                 return ret;
             }
             if (image2DGrayList.Count == 0)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage image2DGrayList Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage image2DGrayList Is Null");
                 return ret;
             }
             try
@@ -3052,19 +3051,19 @@ namespace Welvaren.Cameras.Sizector3D
                 if (readIndex_image2DGray != writeIndex_image2DGray)
                 {
                     timeWatcherCopyFrame.Restart();
-                    System.Array.Copy(image2DGrayList.ElementAt<byte[]>(readIndex_image2DGray), buffer, image2DGray.Length);
+                    Array.Copy(image2DGrayList.ElementAt<byte[]>(readIndex_image2DGray), buffer, image2DGray.Length);
                     readIndex_image2DGray++;
                     readIndex_image2DGray %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage  Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage  Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
                     ret = 1;
                 }
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage readIndex_image2DGray: " + readIndex_image2DGray + ",writeIndex_image2DGray:" + writeIndex_image2DGray);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage readIndex_image2DGray: " + readIndex_image2DGray + ",writeIndex_image2DGray:" + writeIndex_image2DGray);
             }
             catch (Exception exception)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage Exception:" + exception);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame2DGrayImage Exception:" + exception);
             }
             return ret;
         }
@@ -3081,12 +3080,12 @@ namespace Welvaren.Cameras.Sizector3D
             int ret = 0;
             if (buffer == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint buffer Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint buffer Is Null");
                 return ret;
             }
             if (image3DDepthList.Count == 0)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint image3DDepthList.Count == 0");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint image3DDepthList.Count == 0");
                 return ret;
             }
             try
@@ -3115,15 +3114,15 @@ namespace Welvaren.Cameras.Sizector3D
                     readIndex_image3DDepth += 1;
                     readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
                     ret = 1;
                 }
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
             }
             catch (Exception exception)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint Exception:" + exception);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage_DataPoint Exception:" + exception);
             }
             return ret;
         }
@@ -3140,19 +3139,19 @@ namespace Welvaren.Cameras.Sizector3D
             int ret = 0;
             if (buffer == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage buffer Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage buffer Is Null");
                 return ret;
             }
             if (image3DDepthList.Count == 0)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage image3DDepthList.Count == 0");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage image3DDepthList.Count == 0");
                 return ret;
             }
             // Only sizes are compared. A buffer whose total length matches but whose shape differs
             // is still filled using ImageWidth as the stride.
             if (image3DDepthList.ElementAt<float[]>(0).Length != buffer.Length)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage Error: image2DGray.length =" + image3DDepthList.Count + ",buffer.Length =" + buffer.Length);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage Error: image2DGray.length =" + image3DDepthList.Count + ",buffer.Length =" + buffer.Length);
                 return ret;
             }
             try
@@ -3175,15 +3174,15 @@ namespace Welvaren.Cameras.Sizector3D
                     readIndex_image3DDepth += 1;
                     readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
                     ret = 1;
                 }
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage  readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage  readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
             }
             catch (Exception exception)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage Exception:" + exception);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImage Exception:" + exception);
             }
             return ret;
         }
@@ -3193,17 +3192,17 @@ namespace Welvaren.Cameras.Sizector3D
             int ret = 0;
             if (buffer == null)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer buffer Is Null");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer buffer Is Null");
                 return ret;
             }
             if (image3DDepthList.Count == 0)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer image3DDepthList.Count == 0");
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer image3DDepthList.Count == 0");
                 return ret;
             }
             if (image3DDepthList.ElementAt<float[]>(0).Length != buffer.Length)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer Error: image3DDepthList.length =" + image3DDepthList.Count + ",buffer.Length =" + buffer.Length);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer Error: image3DDepthList.length =" + image3DDepthList.Count + ",buffer.Length =" + buffer.Length);
                 return ret;
             }
             try
@@ -3228,15 +3227,15 @@ namespace Welvaren.Cameras.Sizector3D
                     readIndex_image3DDepth += 1;
                     readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
                     ret = 1;
                 }
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer  readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer  readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
             }
             catch (Exception exception)
             {
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer Exception:" + exception);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.QueryNextFrame3DImageBuffer Exception:" + exception);
             }
             return ret;
         }
@@ -3247,24 +3246,24 @@ namespace Welvaren.Cameras.Sizector3D
         /// </summary>
         public int QueryNextFrame3DImageBuffer(ref ushort[,] buffer, ref int blockID, UInt16 offset = 0)
         {
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Start");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Start");
             int ret = 0;
             if (buffer == null)
             {
                 ErrorInformation = "WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer buffer is null";
-                System.Diagnostics.Trace.WriteLine(ErrorInformation);
+                Trace.WriteLine(ErrorInformation);
                 return ret;
             }
             if (ushortimage3DDepthList.Count == 0)
             {
                 ErrorInformation = "WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer image2DColor is null";
-                System.Diagnostics.Trace.WriteLine(ErrorInformation);
+                Trace.WriteLine(ErrorInformation);
                 return ret;
             }
             if (ushortimage3DDepthList.ElementAt<ushort[]>(0).Length != buffer.Length)
             {
                 ErrorInformation = string.Format("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Error: image2DGray.length={0}, buffer.Length = {1}", ushortimage3DDepthList.ElementAt<ushort[]>(0).Length, buffer.Length);
-                System.Diagnostics.Trace.WriteLine(ErrorInformation);
+                Trace.WriteLine(ErrorInformation);
                 return ret;
             }
 
@@ -3274,7 +3273,7 @@ namespace Welvaren.Cameras.Sizector3D
                 {
                     int iImageHeight = ImageHeight;
                     int iImageWidth = ImageWidth;
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer ImageHeight:" + ImageHeight + ",ImageWidth:" + ImageWidth);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer ImageHeight:" + ImageHeight + ",ImageWidth:" + ImageWidth);
                     var tempBuffer = buffer;
                     Parallel.For(0, iImageHeight, irow =>
                      {
@@ -3287,23 +3286,23 @@ namespace Welvaren.Cameras.Sizector3D
                      });
                     // Logs one sample pixel at (100, 100), so the frame must be at least 101
                     // pixels in each direction for this line to succeed.
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer  readIndex_image3DDepth data[100,100]: " + ushortimage3DDepthList.ElementAt<ushort[]>(readIndex_image3DDepth)[100 * iImageWidth + 100]);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer  readIndex_image3DDepth data[100,100]: " + ushortimage3DDepthList.ElementAt<ushort[]>(readIndex_image3DDepth)[100 * iImageWidth + 100]);
 
                     readIndex_image3DDepth += 1;
                     readIndex_image3DDepth %= imageBufferCount;
                     timeWatcherCopyFrame.Stop();
-                    System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
+                    Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Copy Time:" + timeWatcherCopyFrame.ElapsedMilliseconds);
                     blockID = frameIndex;
                     ret = 1;
                 }
-                System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer  readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
+                Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer  readIndex_image3DDepth: " + readIndex_image3DDepth + ",writeIndex_image3DDepth:" + writeIndex_image3DDepth);
             }
             catch (Exception ex)
             {
                 ErrorInformation = string.Format("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Exception:{0}", ex); ;
-                System.Diagnostics.Trace.WriteLine(ErrorInformation);
+                Trace.WriteLine(ErrorInformation);
             }
-            System.Diagnostics.Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer End");
+            Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer End");
             return ret;
         }
     }
