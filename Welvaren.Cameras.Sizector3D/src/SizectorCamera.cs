@@ -276,7 +276,7 @@ namespace Welvaren.Cameras.Sizector3D
             Sensor.Settings = settings;
 
             //此段代码用于针对HardDefect分辨率额外审查
-            if (Sensor.BinningState == (byte)1 && Sensor.CurrentDeviceInfo.SensorResolution == 16197120)
+            if (Sensor.BinningState == 1 && Sensor.CurrentDeviceInfo.SensorResolution == 16197120)
             {
                 HasDefect = true;
                 TrimLeft_ForDefect = 70;
@@ -1880,11 +1880,10 @@ namespace Welvaren.Cameras.Sizector3D
                 float angle = AngleHeightImage;
 
                 #region 保存数据
-                bool enableSaveImage = EnableSaveImage;
                 // When saving is on, the frame is saved after post-processing, so the file holds
                 // the filtered and mended data. It is named by FrameIndex, and a later frame with
                 // the same index overwrites it.
-                if (enableSaveImage.Equals(true) && (SaveImagePath.Equals("") == false))
+                if (EnableSaveImage.Equals(true) && (SaveImagePath.Equals("") == false))
                 {
                     if (System.IO.Directory.Exists(SaveImagePath) == false)
                     {
