@@ -797,8 +797,8 @@ namespace Welvaren.Cameras.Sizector3D
                     Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion headIdx:" + headIdx);
                     List<double[]> xyList = new List<double[]>();
                     List<double> zList = new List<double>();
-                    List<double[]> xy_filterdList = new List<double[]>();
-                    List<double> z_filterdList = new List<double>();
+                    List<double[]> xy_filteredList = new List<double[]>();
+                    List<double> z_filteredList = new List<double>();
                    
                     int w = dataFrame_managedFloat3D.FrameInfo.DataInfo.XPixResolution;
                     int h = dataFrame_managedFloat3D.FrameInfo.DataInfo.YPixResolution;
@@ -842,15 +842,15 @@ namespace Welvaren.Cameras.Sizector3D
                         var fitZ = param[0] + param[1] * x + param[2] * y + param[3] * x * x + param[4] * x * y + param[5] * y * y + param[6] * x * x * x + param[7] * x * x * y + param[8] * x * y * y + param[9] * y * y * y;
                         if (Math.Abs(z - fitZ) < 50* zoom)
                         {
-                            xy_filterdList.Add(new double[] { x, y });
-                            z_filterdList.Add(z);
+                            xy_filteredList.Add(new double[] { x, y });
+                            z_filteredList.Add(z);
                         }
                         
                     }
                     try
                     {
-                        Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly points number after filter:" + xy_filterdList.Count);
-                        param = FitPoly(xy_filterdList.ToArray(), z_filterdList.ToArray());
+                        Trace.WriteLine("WELVAREN AOI ========> SizectorCamera.CorrectDistortion FitPoly points number after filter:" + xy_filteredList.Count);
+                        param = FitPoly(xy_filteredList.ToArray(), z_filteredList.ToArray());
                         // The ten coefficients for this head go to slots headIdx*10 through
                         // headIdx*10+9, the layout that SetCorrectParamToSensor decodes.
                         Array.Copy(param, 0, polyParams, headIdx * imageBufferCount, imageBufferCount);
@@ -1788,7 +1788,7 @@ namespace Welvaren.Cameras.Sizector3D
             // 此处处理设备HeadPack数据
         }
 
-        private double CalculaRotatePosX(int XStart, int YStart, double CentreX, double CentreY, double Angle)
+        private double CalculateRotatePosX(int XStart, int YStart, double CentreX, double CentreY, double Angle)
         {
             // Rotates (XStart, YStart) around the centre by Angle degrees, counter-clockwise in a
             // y-up frame. The angle is normalised to [0, 360). For example, 90° about (0, 0) maps
@@ -1805,7 +1805,7 @@ namespace Welvaren.Cameras.Sizector3D
             return ((XStart - CentreX) * Math.Cos(Angle / 180.0 * Math.PI) - (YStart - CentreY) * Math.Sin(Angle / 180.0 * Math.PI) + CentreX);
         }
 
-        private double CalculaRotatePosY(int XStart, int YStart, double CentreX, double CentreY, double Angle)
+        private double CalculateRotatePosY(int XStart, int YStart, double CentreX, double CentreY, double Angle)
         {
             if (Angle == 0)
             {
@@ -3164,10 +3164,10 @@ namespace Welvaren.Cameras.Sizector3D
                     var tempBuffer = buffer;
                     Parallel.For(0, iImageHeight, irow =>
                     {
-                        int num3 = irow * iImageWidth;
+                        int start = irow * iImageWidth;
                         for (int i = 0; i < iImageWidth; i++)
                         {
-                            tempBuffer[num3 + i] = image3DDepthList.ElementAt<float[]>(readIndex_image3DDepth)[num3 + i] - offset;
+                            tempBuffer[start + i] = image3DDepthList.ElementAt<float[]>(readIndex_image3DDepth)[start + i] - offset;
                         }
                     });
                     readIndex_image3DDepth += 1;
