@@ -18,7 +18,7 @@ namespace Welvaren.Cameras.Sizector3D
     public class ShowViewDll : UserControl, IDisposable
     {
         private const int WM_USER = 1024;
-        private const int SC_CLOSE = 16;
+        private const int WM_CLOSE = 16;
         /// <summary>
         /// These fields are static, so every instance of this panel shares them, including the
         /// texture mode and blockType.
@@ -317,7 +317,7 @@ namespace Welvaren.Cameras.Sizector3D
             // SendMessage is called even if no window with that title exists; FindWindow then
             // returns a zero handle.
             IntPtr winHandle = FindWindow(null, "Welvaren.3DView");
-            SendMessage(winHandle, SC_CLOSE, 0, 0);
+            SendMessage(winHandle, WM_CLOSE, 0, 0);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Welvaren.Cameras.Sizector3D
         public static readonly View3D Current=new View3D();
         public bool isShowSetting = false;
         private const int WM_USER = 0x0400;
-        private const int SC_CLOSE = 16;
+        private const int WM_CLOSE = 16;
         #region 变量
 
         private MPDisplayer3D DisplayModule;
@@ -322,7 +322,7 @@ namespace Welvaren.Cameras.Sizector3D
             // The host window is found by its exact title; if none matches, the handle is zero and
             // the message goes nowhere.
             IntPtr hIntPtr = FindWindow(null, "Welvaren.3DView");
-            SendMessage(hIntPtr, SC_CLOSE, 0, 0);
+            SendMessage(hIntPtr, WM_CLOSE, 0, 0);
         }
         [DllImport("User32.dll", EntryPoint = "SendMessageA")]
         public extern static int SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);//可以跨进程发送信息给窗口  
