@@ -58,9 +58,9 @@ namespace Welvaren.Cameras.Sizector3D
         public static ushort[] dataZ;
 
 
-        [System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "SendMessageA")]
+        [DllImport("User32.dll", EntryPoint = "SendMessageA")]
         public static extern int SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
-        [System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "FindWindow")]
+        [DllImport("User32.dll", EntryPoint = "FindWindow")]
         public static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
         /// <summary>
         /// Layout is fixed before the displayer is created, so it fills DisplayPnl at the size set
@@ -190,8 +190,8 @@ namespace Welvaren.Cameras.Sizector3D
                     // so the model is centred on 0, and XIncrement is 11/65535.
                     DataFrame.FrameInfo.DeviceInfo.XMax = blockType * View3DData.Current.dataWidth * 1f;
                     DataFrame.FrameInfo.DeviceInfo.YMax = blockType * View3DData.Current.dataHeight * 1f;
-                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.X0Pos = (float)(-blockType * View3DData.Current.dataWidth / 2);
-                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.Y0Pos = (float)(-blockType * View3DData.Current.dataHeight / 2);
+                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.X0Pos = -blockType * View3DData.Current.dataWidth / 2;
+                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.Y0Pos = -blockType * View3DData.Current.dataHeight / 2;
                     DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.XIncrement = blockType * View3DData.Current.dataWidth / 65535f;  //每个像素乘一级距离
                     DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.YIncrement = blockType * View3DData.Current.dataHeight / 65535f;
                     DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.Z0Pos = (float)View3DData.Current.minHeightValue;
@@ -238,8 +238,8 @@ namespace Welvaren.Cameras.Sizector3D
                     float cutLevelY = imageblockSizeY / View3DData.Current.dataHeight * 1.7f;
                     DataFrame.FrameInfo.DeviceInfo.XMax = (45) / cutLevelX * 2;
                     DataFrame.FrameInfo.DeviceInfo.YMax = (30) / cutLevelY * 2;
-                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.X0Pos = (float)(-blockType * View3DData.Current.dataWidth / 2);
-                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.Y0Pos = (float)(-blockType * View3DData.Current.dataHeight / 2);
+                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.X0Pos = -blockType * View3DData.Current.dataWidth / 2;
+                    DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.Y0Pos = -blockType * View3DData.Current.dataHeight / 2;
                     DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.XIncrement = blockType * View3DData.Current.dataWidth / 65535f;  //每个像素乘一级距离
                     DataFrame.FrameInfo.PostProcessSettings.PointScaleSetting.YIncrement = blockType * View3DData.Current.dataHeight / 65535f;
                     // Unlike the RGB branch, this uses the panel's static minHeightValue, not the
