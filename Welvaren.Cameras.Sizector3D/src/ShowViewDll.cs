@@ -134,7 +134,7 @@ namespace Welvaren.Cameras.Sizector3D
                 // 65535 gives the wrong frame size.
                 ushort Width = (ushort)View3DData.Current.dataWidth;
                 ushort Height = (ushort)View3DData.Current.dataHeight;
-                int OnePiceSize = Width * Height;
+                int OnePieceSize = Width * Height;
 
                 if (View3DData.Current.dataRGBAList == null || View3DData.Current.dataRGBAList.Count <= 0)
                 {
@@ -176,11 +176,11 @@ namespace Welvaren.Cameras.Sizector3D
                         {
 
                             DataFrame.Z[count] = dataZList[count];
-                            int bgKey = count * 4;
-                            DataFrame.AuxiliaryRGB[count + OnePiceSize * 0] = dataRGBAList[bgKey + 0];
-                            DataFrame.AuxiliaryRGB[count + OnePiceSize * 1] = dataRGBAList[bgKey + 1];
-                            DataFrame.AuxiliaryRGB[count + OnePiceSize * 2] = dataRGBAList[bgKey + 2];
-                            DataFrame.AuxiliaryWhite[count] = dataRGBAList[bgKey + 3];
+                            int rgbaIndex = count * 4;
+                            DataFrame.AuxiliaryRGB[count + OnePieceSize * 0] = dataRGBAList[rgbaIndex + 0];
+                            DataFrame.AuxiliaryRGB[count + OnePieceSize * 1] = dataRGBAList[rgbaIndex + 1];
+                            DataFrame.AuxiliaryRGB[count + OnePieceSize * 2] = dataRGBAList[rgbaIndex + 2];
+                            DataFrame.AuxiliaryWhite[count] = dataRGBAList[rgbaIndex + 3];
                             count = count + 1;
                         }
                     }

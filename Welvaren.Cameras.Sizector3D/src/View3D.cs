@@ -103,10 +103,10 @@ namespace Welvaren.Cameras.Sizector3D
                 UInt16 dataHeight = (UInt16)(View3DData.Current.dataHeight);
                 // Number of points in one plane; the RGB buffer holds three such planes back to
                 // back, e.g. 100x50 gives 5000 points and 15000 RGB bytes.
-                int m_dataBaseSize = dataWidth * dataHeight; ;
+                int planeSize = dataWidth * dataHeight; ;
 
                 // Without four colour bytes for every point the depth-only path below is taken.
-                if (View3DData.Current.dataRGBAList == null || View3DData.Current.dataRGBAList.Count < 4 * m_dataBaseSize)
+                if (View3DData.Current.dataRGBAList == null || View3DData.Current.dataRGBAList.Count < 4 * planeSize)
                 {
                     isHasRGBData = false;
                 }
@@ -143,12 +143,12 @@ namespace Welvaren.Cameras.Sizector3D
                             frame.Z[ii] = dataZList[ii];
                             // Each source point takes four bytes: the first three fill the R, G
                             // and B planes and the fourth becomes the grey value.
-                            int temp = ii*4;
-                            frame.AuxiliaryRGB[ii] = dataRGBAList[temp];
-                            frame.AuxiliaryRGB[ii + m_dataBaseSize] = dataRGBAList[temp+1];
-                            frame.AuxiliaryRGB[ii + 2 * m_dataBaseSize] = dataRGBAList[temp + 2];
+                            int rgbaIndex = ii*4;
+                            frame.AuxiliaryRGB[ii] = dataRGBAList[rgbaIndex];
+                            frame.AuxiliaryRGB[ii + planeSize] = dataRGBAList[rgbaIndex+1];
+                            frame.AuxiliaryRGB[ii + 2 * planeSize] = dataRGBAList[rgbaIndex + 2];
 
-                            frame.AuxiliaryWhite[ii] = dataRGBAList[temp + 3];
+                            frame.AuxiliaryWhite[ii] = dataRGBAList[rgbaIndex + 3];
                             ii = ii + 1;
 
                         }
