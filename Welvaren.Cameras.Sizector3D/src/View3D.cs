@@ -319,8 +319,8 @@ namespace Welvaren.Cameras.Sizector3D
         {
             // The host window is found by its exact title; if none matches, the handle is zero and
             // the message goes nowhere.
-            IntPtr hIntPtr = FindWindow(null, "Welvaren.3DView");
-            SendMessage(hIntPtr, WM_CLOSE, 0, 0);
+            IntPtr winHandle = FindWindow(null, "Welvaren.3DView");
+            SendMessage(winHandle, WM_CLOSE, 0, 0);
         }
         [DllImport("User32.dll", EntryPoint = "SendMessageA")]
         public extern static int SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);//可以跨进程发送信息给窗口  
