@@ -3298,7 +3298,7 @@ namespace Welvaren.Cameras.Sizector3D
             }
             catch (Exception ex)
             {
-                ErrorInformation = string.Format("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Exception:{0}", ex); ;
+                ErrorInformation = string.Format("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer Exception:{0}", ex);
                 Trace.WriteLine(ErrorInformation);
             }
             Trace.WriteLine("WELVAREN AOI ========> SizectorCameraUShort.QueryNextFrame3DImageBuffer End");

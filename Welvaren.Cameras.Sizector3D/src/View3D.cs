@@ -101,7 +101,7 @@ namespace Welvaren.Cameras.Sizector3D
                 UInt16 dataHeight = (UInt16)(View3DData.Current.dataHeight);
                 // Number of points in one plane; the RGB buffer holds three such planes back to
                 // back, e.g. 100x50 gives 5000 points and 15000 RGB bytes.
-                int planeSize = dataWidth * dataHeight; ;
+                int planeSize = dataWidth * dataHeight;
 
                 // Without four colour bytes for every point the depth-only path below is taken.
                 if (View3DData.Current.dataRGBAList == null || View3DData.Current.dataRGBAList.Count < 4 * planeSize)
