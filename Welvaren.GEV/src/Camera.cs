@@ -585,7 +585,7 @@ namespace Welvaren.GEV
             }
         }
 
-        private void CanncelGrabbing()
+        private void CancelGrabbing()
         {
             var task = _grabTaskMgr.CurrentTask;
             if (task == null)
@@ -665,7 +665,7 @@ namespace Welvaren.GEV
                 {
                     // The grab task uses _grabber, so it is cancelled and awaited before the
                     // grabber is disposed.
-                    CanncelGrabbing();
+                    CancelGrabbing();
 
                     _grabber.Disconnect();
                     _grabber.Dispose();
@@ -702,7 +702,7 @@ namespace Welvaren.GEV
 
                 // Any previous grab task is cancelled and its queued frames are recycled before a
                 // new run starts. This keeps buffers from an earlier run out of this run's pool.
-                CanncelGrabbing();
+                CancelGrabbing();
                 ClearFrames();
 
                 _grabTaskMgr.CreateTask(0, queryCancel =>
@@ -831,7 +831,7 @@ namespace Welvaren.GEV
         {
             SerialExecute(() =>
             {
-                CanncelGrabbing();
+                CancelGrabbing();
             });
         }
 

@@ -335,7 +335,7 @@ namespace Welvaren.GEV
         /// <summary>
         /// Waits for the running grab task to stop; it does nothing if no grab task is running.
         /// </summary>
-        private void CanncelGrabbing()
+        private void CancelGrabbing()
         {
             var task = _grabTaskMgr.CurrentTask;
             if (task == null)
@@ -434,7 +434,7 @@ namespace Welvaren.GEV
                 {
                     // Grabbing is cancelled before the grabber is released so the grab loop never
                     // uses a disposed grabber.
-                    CanncelGrabbing();
+                    CancelGrabbing();
                     _grabber.Disconnect();
                     _grabber.Dispose();
                     _grabber = null;
@@ -480,7 +480,7 @@ namespace Welvaren.GEV
                 }
                 // Any running grab is stopped first, because only one grab loop may use the
                 // grabber.
-                CanncelGrabbing();
+                CancelGrabbing();
 
                 var future = _grabTaskMgr.CreateFuture(0, () =>
                 {
@@ -610,7 +610,7 @@ namespace Welvaren.GEV
         {
             SerialExecute(() =>
             {
-                CanncelGrabbing();
+                CancelGrabbing();
             });
         }
 

@@ -529,7 +529,7 @@ namespace Welvaren.GEV.MVC
 			}
 		}
 		
-		private void CanncelGrabbing()
+		private void CancelGrabbing()
 		{
 			_grabManager.StopGrab(_grabber);
 		}
@@ -601,7 +601,7 @@ namespace Welvaren.GEV.MVC
 				if (_grabber != null)
 				{
 					// Cancel if grabbing.
-					CanncelGrabbing();
+					CancelGrabbing();
 
 					// Disconnect.
 					_grabber.Disconnect();
@@ -643,7 +643,7 @@ namespace Welvaren.GEV.MVC
 		{
 			SerialExecute(() =>
 			{
-				CanncelGrabbing();
+				CancelGrabbing();
 			});
 		}
 

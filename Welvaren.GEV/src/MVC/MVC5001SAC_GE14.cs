@@ -610,7 +610,7 @@ namespace Welvaren.GEV.MVC
             }
         }
 
-        void CanncelGrabbing()
+        void CancelGrabbing()
         {
             _grabManager.StopGrab(_grabber);
         }
@@ -686,7 +686,7 @@ namespace Welvaren.GEV.MVC
                 // never holds a disposed grabber.
                 if (_grabber != null)
                 {
-                    CanncelGrabbing();
+                    CancelGrabbing();
 
                     _grabber.Disconnect();
                     _grabber.Dispose();
@@ -726,7 +726,7 @@ namespace Welvaren.GEV.MVC
         {
             SerialExecute(() =>
             {
-                CanncelGrabbing();
+                CancelGrabbing();
             });
         }
 
