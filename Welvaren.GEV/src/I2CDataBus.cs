@@ -41,8 +41,8 @@ namespace Welvaren.GEV
         {
             // A register write takes two transfers: the target address goes to 0xa0 first, then
             // the value to 0xa1.
-            VerifyResult(WriteRegisterMVC(device, 0xa0, aAddress)); //write the address
-            VerifyResult(WriteRegisterMVC(device, 0xa1, aValue)); //write the data
+            VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.I2C_ADDR, aAddress)); //write the address
+            VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.I2C_VALUE, aValue)); //write the data
         }
 
         private static uint WriteRegisterMVC(CyDevice device, byte aAddress, ushort aValue)

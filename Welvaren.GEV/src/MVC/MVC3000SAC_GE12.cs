@@ -63,8 +63,8 @@ namespace Welvaren.GEV.MVC
 		{
 			// Each indirect register write is two serial frames: register address to 0xA0, then
 			// the value to 0xA1. Both must succeed, and their order matters.
-			VerifyResult(WriteRegisterMVC(device, 0xA0, aAddress));
-			VerifyResult(WriteRegisterMVC(device, 0xA1, aValue));
+			VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.I2C_ADDR, aAddress));
+			VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.I2C_VALUE, aValue));
 		}
 
 		private static uint WriteRegisterMVC(CyDevice device, byte aAddress, ushort aValue)
@@ -139,8 +139,8 @@ namespace Welvaren.GEV.MVC
 		{
 			// The binning factor, 0..7, is written into both nibbles of the register. For example,
 			// 2 becomes 0x22.
-			I2CWriteRegister(device, 0x22, (ushort)((xBinning & 0x7) + ((xBinning & 0x7) << 4)));
-			I2CWriteRegister(device, 0x23, (ushort)((yBinning & 0x7) + ((yBinning & 0x7) << 4)));
+			I2CWriteRegister(device, (byte)MVC_I2C.BINNING_HORZ, (ushort)((xBinning & 0x7) + ((xBinning & 0x7) << 4)));
+			I2CWriteRegister(device, (byte)MVC_I2C.BINNING_VERT, (ushort)((yBinning & 0x7) + ((yBinning & 0x7) << 4)));
 		}
 
 		private static void SetShutterType(CyDevice device, ushort shutterType)
@@ -149,15 +149,15 @@ namespace Welvaren.GEV.MVC
 			// Type 1 writes 0x8300 directly.
 			if (shutterType == 0)
 			{
-				I2CWriteRegister(device, 0x21, 0x01);
-				I2CWriteRegister(device, 0x0B, 0x01);
+				I2CWriteRegister(device, (byte)MVC_I2C.SHUTTER_TYPE, 0x01);
+				I2CWriteRegister(device, (byte)MVC_I2C.RESET, (ushort)MVC_Reset.RESET_ON);
 				Thread.Sleep(10);
-				I2CWriteRegister(device, 0x1E, 0x8000);
+				I2CWriteRegister(device, (byte)MVC_I2C.CONTROL_BITS, 0x8000);
 			}
 			else
 			{
-				I2CWriteRegister(device, 0x21, 0x01);
-				I2CWriteRegister(device, 0x1E, 0x8300);
+				I2CWriteRegister(device, (byte)MVC_I2C.SHUTTER_TYPE, 0x01);
+				I2CWriteRegister(device, (byte)MVC_I2C.CONTROL_BITS, 0x8300);
 			}
 		}
 
@@ -165,19 +165,19 @@ namespace Welvaren.GEV.MVC
 		{
 			// Green is written to both 0x2B and 0x2E. Only the low 7 bits of each gain are kept,
 			// so 130 becomes 2.
-			I2CWriteRegister(device, 0x2B, (ushort)(greenGain & 0x7F));
-			I2CWriteRegister(device, 0x2C, (ushort)(blueGain & 0x7F));
-			I2CWriteRegister(device, 0x2D, (ushort)(redGain & 0x7F));
-			I2CWriteRegister(device, 0x2E, (ushort)(greenGain & 0x7F));
+			I2CWriteRegister(device, (byte)MVC_I2C.MONO_GAIN, (ushort)(greenGain & 0x7F));
+			I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (ushort)(blueGain & 0x7F));
+			I2CWriteRegister(device, (byte)MVC_I2C.RED_GAIN, (ushort)(redGain & 0x7F));
+			I2CWriteRegister(device, (byte)MVC_I2C.GREEN2_GAIN, (ushort)(greenGain & 0x7F));
 		}
 
 		private static void LoadDefault(CyDevice device)
 		{
 			// The default-load bit is set, held for 20 ms, then cleared, and the camera acts on
 			// this pulse.
-			I2CWriteRegister(device, 0x0D, 0x01);
+			I2CWriteRegister(device, (byte)MVC_I2C.LOAD_DEFAULTS, (ushort)MVC_LoadDefaults.ON);
 			Thread.Sleep(20);
-			I2CWriteRegister(device, 0x0D, 0x00);
+			I2CWriteRegister(device, (byte)MVC_I2C.LOAD_DEFAULTS, (ushort)MVC_LoadDefaults.OFF);
 		}
 
 		private static void SetImageSize(CyDevice device, ushort width, ushort height, ushort offsetx, ushort offsety)
@@ -196,15 +196,15 @@ namespace Welvaren.GEV.MVC
 			offsetx &= 0xfffe;
 			offsety &= 0xfffe;
 
-			I2CWriteRegister(device, 0x01, offsety);
-			I2CWriteRegister(device, 0x02, offsetx);
-			I2CWriteRegister(device, 0x03, (ushort)(height - 1));
-			I2CWriteRegister(device, 0x04, (ushort)(width - 1));
+			I2CWriteRegister(device, (byte)MVC_I2C.VERT_OFFSET, offsety);
+			I2CWriteRegister(device, (byte)MVC_I2C.HORZ_OFFSET, offsetx);
+			I2CWriteRegister(device, (byte)MVC_I2C.V_SIZE, (ushort)(height - 1));
+			I2CWriteRegister(device, (byte)MVC_I2C.H_SIZE, (ushort)(width - 1));
 		}
 
 		private static void SetIntTime(CyDevice device, ushort inttime)
 		{
-			I2CWriteRegister(device, 0x09, (ushort)(inttime & 0xFFFF));
+			I2CWriteRegister(device, (byte)MVC_I2C.INTEGRATION, (ushort)(inttime & 0xFFFF));
 		}
 
 		private static void SetTrigger(CyDevice device, ushort triggerSource, ushort triggerPolarity)
@@ -214,7 +214,7 @@ namespace Welvaren.GEV.MVC
 			// Bit layout: bit 5 is mode, bits 2..3 are source, bit 1 is debounce and bit 0 is
 			// polarity.
 			ushort wTriggerReg10 = (ushort)(((triggerMode & 0x01) << 5) + ((triggerSource & 0x3) << 2) + ((triggerDebounce & 0x01) << 1) + (triggerPolarity & 0x01));
-			VerifyResult(WriteRegisterMVC(device, 0xBB, wTriggerReg10));
+			VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.EXSYNC_SETUP_REG, wTriggerReg10));
 		}
 
 		private static void SetTriggerPulseWidth(CyDevice device, double millisecond)
@@ -224,17 +224,17 @@ namespace Welvaren.GEV.MVC
 			// The pulse width is sent in steps of 0.1 ms. For example, 2.34 ms becomes 23.
 			wValue = (ushort)Math.Round(millisecond * 10);
 			wValue = Math.Max(wValue, (ushort)1);	// 0.1ms step, at least 0.1ms
-			WriteRegisterMVC(device, 0xB0, wValue);
+			WriteRegisterMVC(device, (byte)MVC_Register.EXSYNC_DELAY_REG, wValue);
 		}
 
 		private static void SoftTrigger(CyDevice device)
 		{
-			I2CWriteRegister(device, 0x0B, 0x01);
+			I2CWriteRegister(device, (byte)MVC_I2C.RESET, (ushort)MVC_Reset.RESET_ON);
 		}
 
 		private static void FrameRestart(CyDevice device)
 		{
-			I2CWriteRegister(device, 0x0B, 0x01);
+			I2CWriteRegister(device, (byte)MVC_I2C.RESET, (ushort)MVC_Reset.RESET_ON);
 		}
 
 		public int BufferCount

@@ -66,8 +66,8 @@ namespace Welvaren.GEV.MVC
         /// </summary>
         static void I2CWriteRegister(CyDevice device, byte aAddress, UInt16 aValue)
         {
-            VerifyResult(WriteRegisterMVC(device, 0xA0, aAddress));
-            VerifyResult(WriteRegisterMVC(device, 0xA1, aValue));
+            VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.I2C_ADDR, aAddress));
+            VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.I2C_VALUE, aValue));
         }
 
         /// <summary>
@@ -142,8 +142,8 @@ namespace Welvaren.GEV.MVC
         /// </summary>
         static void SetBinning(CyDevice device, UInt16 xBinning, UInt16 yBinning)
         {
-            I2CWriteRegister(device, 0x22, (ushort)((xBinning & 0x07) + ((xBinning & 0x07) << 4)));
-            I2CWriteRegister(device, 0x23, (ushort)((yBinning & 0x07) + ((yBinning & 0x07) << 4)));
+            I2CWriteRegister(device, (byte)MVC_I2C.BINNING_HORZ, (ushort)((xBinning & 0x07) + ((xBinning & 0x07) << 4)));
+            I2CWriteRegister(device, (byte)MVC_I2C.BINNING_VERT, (ushort)((yBinning & 0x07) + ((yBinning & 0x07) << 4)));
         }
         /// <summary>
         /// Shutter type 0 writes register 0x0B and waits 10 ms before 0x1E. Any other value selects
@@ -154,16 +154,16 @@ namespace Welvaren.GEV.MVC
             // Pixel reset type
             if (shutterType == 0)
             {
-                I2CWriteRegister(device, 0x21, 0x0001);
-                I2CWriteRegister(device, 0x0B, 0x0001);
+                I2CWriteRegister(device, (byte)MVC_I2C.SHUTTER_TYPE, 0x0001);
+                I2CWriteRegister(device, (byte)MVC_I2C.RESET, (ushort)MVC_Reset.RESET_ON);
                 Thread.Sleep(10);
-                I2CWriteRegister(device, 0x1E, 0x8000);
+                I2CWriteRegister(device, (byte)MVC_I2C.CONTROL_BITS, 0x8000);
             }
             // Rolling shutter type
             else
             {
-                I2CWriteRegister(device, 0x21, 0x0001);
-                I2CWriteRegister(device, 0x1E, 0x4100);
+                I2CWriteRegister(device, (byte)MVC_I2C.SHUTTER_TYPE, 0x0001);
+                I2CWriteRegister(device, (byte)MVC_I2C.CONTROL_BITS, 0x4100);
             }
         }
         /// <summary>
@@ -172,10 +172,10 @@ namespace Welvaren.GEV.MVC
         /// </summary>
         static void SetColorGains(CyDevice device, UInt16 redGain, UInt16 greenGain, UInt16 blueGain)
         {
-            I2CWriteRegister(device, 0x2B, (UInt16)((ushort)greenGain & 0x7F));
-            I2CWriteRegister(device, 0x2C, (UInt16)((ushort)blueGain & 0x7F));
-            I2CWriteRegister(device, 0x2D, (UInt16)((ushort)redGain & 0x7F));
-            I2CWriteRegister(device, 0x2E, (UInt16)((ushort)greenGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.MONO_GAIN, (UInt16)((ushort)greenGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (UInt16)((ushort)blueGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.RED_GAIN, (UInt16)((ushort)redGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.GREEN2_GAIN, (UInt16)((ushort)greenGain & 0x7F));
         }
         /// <summary>
         /// Pulses register 0x0D high for 20 ms, then back low. The pulse must be released, or the
@@ -183,9 +183,9 @@ namespace Welvaren.GEV.MVC
         /// </summary>
         static void LoadDefault(CyDevice device)
         {
-            I2CWriteRegister(device, 0x0D, 0x0001);
+            I2CWriteRegister(device, (byte)MVC_I2C.LOAD_DEFAULTS, (ushort)MVC_LoadDefaults.ON);
             System.Threading.Thread.Sleep(20);
-            I2CWriteRegister(device, 0x0D, 0x0000);
+            I2CWriteRegister(device, (byte)MVC_I2C.LOAD_DEFAULTS, (ushort)MVC_LoadDefaults.OFF);
         }
         /// <summary>
         /// The window is clamped to 2592x1944 and rounded down to an even size. Offsets are clamped
@@ -207,15 +207,15 @@ namespace Welvaren.GEV.MVC
             offsetx &= 0xFFFE;
             offsety &= 0xFFFE;
 
-            I2CWriteRegister(device, 0x01, offsety);
-            I2CWriteRegister(device, 0x02, offsetx);
+            I2CWriteRegister(device, (byte)MVC_I2C.VERT_OFFSET, offsety);
+            I2CWriteRegister(device, (byte)MVC_I2C.HORZ_OFFSET, offsetx);
             // The registers hold size minus one. A width or height of 0 wraps to 0xFFFF.
-            I2CWriteRegister(device, 0x03, (ushort)(height - 1));
-            I2CWriteRegister(device, 0x04, (ushort)(width - 1));
+            I2CWriteRegister(device, (byte)MVC_I2C.V_SIZE, (ushort)(height - 1));
+            I2CWriteRegister(device, (byte)MVC_I2C.H_SIZE, (ushort)(width - 1));
         }
         static void SetIntTime(CyDevice device, UInt16 inttime)
         {
-            I2CWriteRegister(device, 0x09, (UInt16)(inttime & 0xFFFF));
+            I2CWriteRegister(device, (byte)MVC_I2C.INTEGRATION, (UInt16)(inttime & 0xFFFF));
         }
 
         static void SetTrigger(CyDevice device, UInt16 triggerSource, UInt16 triggerPolarity)
@@ -225,7 +225,7 @@ namespace Welvaren.GEV.MVC
             // Bit layout: 5 is frame-rate control, 3-2 is the source, 1 is overlap, 0 is polarity.
             // For example, source 1 with polarity 1 gives 0x05.
             ushort triggerMode = (ushort)((((triggerFrameRateCtrl & 1) << 5) + ((triggerSource & 3) << 2) + ((triggerOverlap & 1) << 1) + (triggerPolarity & 1)));
-            VerifyResult(WriteRegisterMVC(device, 0xBB, triggerMode));
+            VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.EXSYNC_SETUP_REG, triggerMode));
         }
         static void SetTriggerPulseWidth(CyDevice device, double millisecond)
         {
@@ -234,16 +234,16 @@ namespace Welvaren.GEV.MVC
             ushort _millisecond = (ushort)Math.Round(millisecond * 10);
             _millisecond = Math.Max(_millisecond, (ushort)1);
 
-            WriteRegisterMVC(device, 0xB0, _millisecond);
+            WriteRegisterMVC(device, (byte)MVC_Register.EXSYNC_DELAY_REG, _millisecond);
         }
 
         static void SoftTrigger(CyDevice device)
         {
-            I2CWriteRegister(device, 0x0B, 1);
+            I2CWriteRegister(device, (byte)MVC_I2C.RESET, (ushort)MVC_Reset.RESET_ON);
         }
         static void FrameRestart(CyDevice device)
         {
-            I2CWriteRegister(device, 0x0B, 1);
+            I2CWriteRegister(device, (byte)MVC_I2C.RESET, (ushort)MVC_Reset.RESET_ON);
         }
 
         /// <summary>
