@@ -131,12 +131,12 @@ namespace Welvaren.GEV
             // positions 3 and 4.
             control = new byte[7];
             control[0] = aAddress;
-            control[1] = (byte)0x00;
-            control[2] = (byte)0x00;
-            control[3] = (byte)((aValue >> 8) & (byte)0xFF);
-            control[4] = (byte)((aValue >> 0) & (byte)0xFF);
-            control[5] = (byte)0x0d;
-            control[6] = (byte)0x0a;
+            control[1] = 0x00;
+            control[2] = 0x00;
+            control[3] = (byte)((aValue >> 8) & 0xFF);
+            control[4] = (byte)((aValue >> 0) & 0xFF);
+            control[5] = 0x0d;
+            control[6] = 0x0a;
 
             answersize = 1;
 
@@ -230,16 +230,16 @@ namespace Welvaren.GEV
             height = Math.Min(height, (ushort)1536);
 
             // make sure width/height/offsets are even numbers
-            width = (ushort)((int)width & ~1);
-            height = (ushort)((int)height & ~1);
+            width = (ushort)(width & ~1);
+            height = (ushort)(height & ~1);
 
             // make sure rectangle is within the sensor array
             offsetx = Math.Min(offsetx, (ushort)(2078 - width));
             offsety = Math.Min(offsety, (ushort)(1552 - height));
 
             // make sure width/height/offsets are even numbers
-            offsetx = (ushort)((int)offsetx & ~1);
-            offsety = (ushort)((int)offsety & ~1);
+            offsetx = (ushort)(offsetx & ~1);
+            offsety = (ushort)(offsety & ~1);
 
             // set vertical/horizontal offset registers
             I2CWriteRegister(device, (byte)MVC_I2C.VERT_OFFSET, offsety);
@@ -270,9 +270,9 @@ namespace Welvaren.GEV
 
             // form data word                                                                               
             result = (ushort)(((triggerEnable & 0x01) << 5) +                            // trigger enable bit                      
-                (((int)triggerSource & 0x03) << 2) +                    // trigger source (SMM N/A)                
+                ((triggerSource & 0x03) << 2) +                         // trigger source (SMM N/A)                
                 ((triggerOverlap & 0x01) << 1) +                        // trigger overlap bit                     
-                ((int)triggerPolarity & 0x01));				            // polarity bit                            
+                (triggerPolarity & 0x01));				                 // polarity bit                            
 
             // write to register                                                                            
             VerifyResult(WriteRegisterMVC(device, (byte)MVC_Register.EXSYNC_SETUP_REG, result));
@@ -395,7 +395,7 @@ namespace Welvaren.GEV
 
         public int OffsetX
         {
-            get { return (int)_offsetX; }
+            get { return _offsetX; }
             set
             {
                 if (value < 0)
@@ -409,7 +409,7 @@ namespace Welvaren.GEV
 
         public int OffsetY
         {
-            get { return (int)_offsetY; }
+            get { return _offsetY; }
             set
             {
                 if (value < 0)
@@ -541,7 +541,7 @@ namespace Welvaren.GEV
             CyConfig config = CyConfig.Create();
             VerifyResult(config.AddDevice());
 
-            VerifyResult(config.SetParameter((uint)CyConfigParams.ACCESS_MODE, (uint)info.Mode, false));
+            VerifyResult(config.SetParameter((uint)CyConfigParams.ACCESS_MODE, info.Mode, false));
             VerifyResult(config.SetParameter((uint)CyConfigParams.ADDRESS_MAC, info.AddressMAC, false));
             VerifyResult(config.SetParameter((uint)CyConfigParams.ADDRESS_IP, ip, false));
             VerifyResult(config.SetParameter((uint)CyConfigParams.ADAPTER_ID, info.AdapterID, false));

@@ -78,13 +78,12 @@ namespace Welvaren.GEV
             }
             set
             {
-                // The range check allows 0 to 65535, so the cast to int never loses a value.
                 if (value < 0 || value > ushort.MaxValue)
                 {
                     throw new ArgumentOutOfRangeException("value");
                 }
 
-                _inttime = (int)value;
+                _inttime = value;
 
                 InvalidParameters();
             }
@@ -207,7 +206,7 @@ namespace Welvaren.GEV
                     throw new ArgumentOutOfRangeException("value");
                 }
 
-                _offsetX = (int)value;
+                _offsetX = value;
 
                 InvalidParameters();
             }
@@ -223,7 +222,7 @@ namespace Welvaren.GEV
                     throw new ArgumentOutOfRangeException("value");
                 }
 
-                _offsetY = (int)value;
+                _offsetY = value;
 
                 InvalidParameters();
             }

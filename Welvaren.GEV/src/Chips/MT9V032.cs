@@ -36,10 +36,10 @@ namespace Welvaren.GEV.Chips
         }
         static void SetColorGains(IDataBus<byte, ushort> dataBus, UInt16 redGain, UInt16 greenGain, UInt16 blueGain)
         {
-            dataBus.Write(0x2B, (UInt16)((ushort)greenGain & 0x7F));
-            dataBus.Write(0x2C, (UInt16)((ushort)blueGain & 0x7F));
-            dataBus.Write(0x2D, (UInt16)((ushort)redGain & 0x7F));
-            dataBus.Write(0x2E, (UInt16)((ushort)greenGain & 0x7F));
+            dataBus.Write(0x2B, (UInt16)(greenGain & 0x7F));
+            dataBus.Write(0x2C, (UInt16)(blueGain & 0x7F));
+            dataBus.Write(0x2D, (UInt16)(redGain & 0x7F));
+            dataBus.Write(0x2E, (UInt16)(greenGain & 0x7F));
         }
         static void LoadDefault(IDataBus<byte, ushort> dataBus)
         {

@@ -45,7 +45,7 @@ namespace Welvaren.GEV.MVC
 
 		private static void VerifyResult(uint result, string message)
 		{
-			if (result != (uint)CyResult.CY_RESULT_OK)
+			if (result != CyResult.CY_RESULT_OK)
 			{
 				throw new CyException(result, message);
 			}
@@ -53,7 +53,7 @@ namespace Welvaren.GEV.MVC
 
 		private static void VerifyResult(uint result)
 		{
-			if (result != (uint)CyResult.CY_RESULT_OK)
+			if (result != CyResult.CY_RESULT_OK)
 			{
 				throw new CyException(result);
 			}
@@ -69,7 +69,7 @@ namespace Welvaren.GEV.MVC
 
 		private static uint WriteRegisterMVC(CyDevice device, byte aAddress, ushort aValue)
 		{
-			uint _port = (uint)CyRS_232_485Port.CY_COMM_PORT_232_485;
+			uint _port = CyRS_232_485Port.CY_COMM_PORT_232_485;
 
 			// Disable System Port if it was enable.
 			if (device.IsSystemSerialPortEnabled())
@@ -77,20 +77,20 @@ namespace Welvaren.GEV.MVC
 				// The system port holds the control port, so it is disabled before the frame is
 				// sent; only a failure to disable it ends the write.
 				uint disabled = device.DisableSystemSerialPort();
-				if (disabled != (uint)CyResult.CY_RESULT_OK)
+				if (disabled != CyResult.CY_RESULT_OK)
 				{
 					return disabled;
 				}
 			}
 
 			uint result = device.ConfigPort(_port, "8N1-9600");
-			if (result != (uint)CyResult.CY_RESULT_OK)
+			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;
 			}
 
 			result = device.ResetAnswerQueue(_port);
-			if (result != (uint)CyResult.CY_RESULT_OK)
+			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;
 			}
@@ -109,7 +109,7 @@ namespace Welvaren.GEV.MVC
 
 			uint qlen = 1;
 			result = device.SendCommand(_port, aCommandReq, (uint)aCommandReq.Length, 0);
-			if (result != (uint)CyResult.CY_RESULT_OK)
+			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;
 			}
@@ -121,7 +121,7 @@ namespace Welvaren.GEV.MVC
 			byte[] aAckReq = new byte[5];
 			qlen = 1;
 			result = device.ReceiveAnswer(_port, aAckReq, ref qlen, 0, 0);
-			if (result != (uint)CyResult.CY_RESULT_OK)
+			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;
 			}
@@ -129,7 +129,7 @@ namespace Welvaren.GEV.MVC
 			// Only a one-byte reply that echoes the address byte counts as an acknowledgement.
 			if ((qlen != 1) || (aAckReq[0] != aCommandReq[0]))
 			{
-				return (uint)CyResult.CY_RESULT_RS_232_NAK;
+				return CyResult.CY_RESULT_RS_232_NAK;
 			}
 
 			return result;
@@ -262,7 +262,7 @@ namespace Welvaren.GEV.MVC
 		{
 			get
 			{
-				return (int)_shutterType;
+				return _shutterType;
 			}
 			set
 			{
@@ -360,7 +360,7 @@ namespace Welvaren.GEV.MVC
 
 		private uint DeviceResetCallback(IntPtr aContext, uint aCallbackId, uint aTimeStamp, uint aStatus)
 		{
-			return (uint)CyResult.CY_RESULT_OK;
+			return CyResult.CY_RESULT_OK;
 		}
 
 		public void Trigger()
@@ -503,7 +503,7 @@ namespace Welvaren.GEV.MVC
 
 			// Connect
 			CyGrabber grabber = CyGrabber.Create();
-			if (grabber.Connect(config) != (uint)CyResult.CY_RESULT_OK)
+			if (grabber.Connect(config) != CyResult.CY_RESULT_OK)
 			{
 				grabber.Dispose();
 				throw new InvalidOperationException("Can not open camera.");

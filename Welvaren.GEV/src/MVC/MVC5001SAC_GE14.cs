@@ -172,10 +172,10 @@ namespace Welvaren.GEV.MVC
         /// </summary>
         static void SetColorGains(CyDevice device, UInt16 redGain, UInt16 greenGain, UInt16 blueGain)
         {
-            I2CWriteRegister(device, (byte)MVC_I2C.MONO_GAIN, (UInt16)((ushort)greenGain & 0x7F));
-            I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (UInt16)((ushort)blueGain & 0x7F));
-            I2CWriteRegister(device, (byte)MVC_I2C.RED_GAIN, (UInt16)((ushort)redGain & 0x7F));
-            I2CWriteRegister(device, (byte)MVC_I2C.GREEN2_GAIN, (UInt16)((ushort)greenGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.MONO_GAIN, (UInt16)(greenGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (UInt16)(blueGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.RED_GAIN, (UInt16)(redGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.GREEN2_GAIN, (UInt16)(greenGain & 0x7F));
         }
         /// <summary>
         /// Pulses register 0x0D high for 20 ms, then back low. The pulse must be released, or the
