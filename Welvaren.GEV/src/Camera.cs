@@ -1,13 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Welvaren.Threading;
 using Welvaren.Threading.Tasks;
 using Welvaren.Imaging;
-using System.IO;
 using Welvaren.Memory;
 
 using TaskManager = Welvaren.Threading.Tasks.SerialTaskManager;

@@ -1,6 +1,3 @@
-using System;
-
-
 namespace Welvaren.GEV
 {
     /// <summary>

@@ -3,7 +3,6 @@ using System;
 
 
 
-using Welvaren.GEV;
 
 
 using System.Threading;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Welvaren.GEV.Chips
 {
     /// <summary>

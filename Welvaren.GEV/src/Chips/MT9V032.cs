@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using Welvaren.Imaging;
 
 namespace Welvaren.GEV.Chips
 {

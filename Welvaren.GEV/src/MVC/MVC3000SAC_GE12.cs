@@ -3,15 +3,13 @@ using System.ComponentModel;
 using System.Threading;
 
 using Welvaren.Imaging;
-using Welvaren.Memory;
-using Welvaren.Threading;
 using Welvaren.Threading.Tasks;
 
 namespace Welvaren.GEV.MVC
 {
 	public class MVC3000SAC_GE12
 		: MarshalByRefObject, 
-		Imaging.ISoftTrigger, Imaging.ICamera,
+		ISoftTrigger, ICamera,
 		IRGBColorGain, IWhiteBalance,
 		INotifyPropertyChanged
 	{

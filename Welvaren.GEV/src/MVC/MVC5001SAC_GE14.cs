@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
-using System.Runtime.Remoting;
-using System.Runtime.Remoting.Lifetime;
 using System.Threading;
-using Welvaren;
 using Welvaren.Imaging;
 using Welvaren.Threading.Tasks;
 
@@ -115,7 +111,7 @@ namespace Welvaren.GEV.MVC
 
             /* Here is adding waiting ( System::Threading::Thread::Sleep(UINT) )
                or waiting loop */
-            System.Threading.Thread.Sleep(5);
+            Thread.Sleep(5);
 
             // Receive data in I2C bus
             byte[] szTemp = new byte[5];
@@ -184,7 +180,7 @@ namespace Welvaren.GEV.MVC
         static void LoadDefault(CyDevice device)
         {
             I2CWriteRegister(device, (byte)MVC_I2C.LOAD_DEFAULTS, (ushort)MVC_LoadDefaults.ON);
-            System.Threading.Thread.Sleep(20);
+            Thread.Sleep(20);
             I2CWriteRegister(device, (byte)MVC_I2C.LOAD_DEFAULTS, (ushort)MVC_LoadDefaults.OFF);
         }
         /// <summary>
