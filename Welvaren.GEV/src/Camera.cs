@@ -157,7 +157,7 @@ namespace Welvaren.GEV
 
             if ((answersize != 1) || (answer[0] != control[0]))
             {
-                return 34;
+                return CyResult.UNKNOWN_ERROR;
             }
             return result;
         }
@@ -460,7 +460,7 @@ namespace Welvaren.GEV
             VerifyResult(_grabber.SetParameter((uint)CyGrabberParams.PACKED, 0, false));
             VerifyResult(_grabber.SetParameter((uint)CyGrabberParams.NORMALIZED, 0, false));
 
-            VerifyResult(_grabber.SetParameter((uint)CyGrabberParams.PIPE_COUNT, 2, false));
+            VerifyResult(_grabber.SetParameter((uint)CyGrabberParams.PIPE_COUNT, CyGrabberPipeCount.TWO, false));
 
             var device = _grabber.GetDevice();
             // Defaults are loaded first, so every register written below overrides the factory
@@ -551,7 +551,7 @@ namespace Welvaren.GEV
             VerifyResult(config.SetParameter((uint)CyConfigParams.PACKET_TIMEOUT, 500, false));
             VerifyResult(config.SetParameter((uint)CyConfigParams.REQUEST_TIMEOUT, 1200, false));
 
-            VerifyResult(config.SetParameter((uint)CyConfigParams.DATA_SENDING_MODE, 0, false));
+            VerifyResult(config.SetParameter((uint)CyConfigParams.DATA_SENDING_MODE, CyDeviceDataSendingModes.UNICAST, false));
             // The camera sends data itself, so no heartbeat is needed.
             VerifyResult(config.SetParameter((uint)CyConfigParams.DATA_SENDING_MODE_MASTER, 1, false));	// Camera will send data itself, no need for heartbeat
 
@@ -648,7 +648,7 @@ namespace Welvaren.GEV
             {
                 if (_grabber == null)
                 {
-                    throw new CyException(23u);
+                    throw new CyException(CyResult.NOT_CONNECTED);
                 }
 
                 InitializeDevice();
@@ -746,7 +746,7 @@ namespace Welvaren.GEV
                                 // Allocate a buffer object for the image data
                                 using (var imageBuffer = CyUserBuffer.Create(ptr, (uint)len, (uint)id))
                                 {
-                                    _grabber.Grab(0, imageBuffer, 65536u);
+                                    _grabber.Grab(0, imageBuffer, CyGrabberFlags.NO_WAIT);
 
                                     if (frame.Status == FrameStatus.OK)
                                     {
@@ -775,7 +775,7 @@ namespace Welvaren.GEV
                                         }
 
                                         // grab failed or incomplete? -> exit
-                                        else if (result != 30)
+                                        else if (result != CyResult.TIMEOUT)
                                         {
                                             return new FrameData
                                             {
@@ -795,7 +795,7 @@ namespace Welvaren.GEV
                                         }
 
                                         // wait some more
-                                        _grabber.Grab(0, imageBuffer, 65536u);
+                                        _grabber.Grab(0, imageBuffer, CyGrabberFlags.NO_WAIT);
                                     }
                                 }
                             });

@@ -298,7 +298,7 @@ namespace Welvaren.GEV
             VerifyResult(config.SetParameter((uint)CyConfigParams.FIRST_PACKET_TIMEOUT, 1000));
             VerifyResult(config.SetParameter((uint)CyConfigParams.PACKET_TIMEOUT, 500));
             VerifyResult(config.SetParameter((uint)CyConfigParams.REQUEST_TIMEOUT, 1200));
-            VerifyResult(config.SetParameter((uint)CyConfigParams.DATA_SENDING_MODE, 0));
+            VerifyResult(config.SetParameter((uint)CyConfigParams.DATA_SENDING_MODE, CyDeviceDataSendingModes.UNICAST));
             VerifyResult(config.SetParameter((uint)CyConfigParams.DATA_SENDING_MODE_MASTER, 1));
 
             var grabber = CyGrabber.Create();
@@ -416,7 +416,7 @@ namespace Welvaren.GEV
                 if (_grabber == null)
                 {
                     // Reset needs an open grabber; without one it throws with code 23.
-                    throw new CyException(23);
+                    throw new CyException(CyResult.NOT_CONNECTED);
                 }
                 InitializeDevice();
             });
@@ -563,7 +563,7 @@ namespace Welvaren.GEV
                                                 return new FrameData { ID = id, Status = FrameStatus.OK, Data = globalMem };
                                             }
 
-                                            if (result != 30)
+                                            if (result != CyResult.TIMEOUT)
                                             {
                                                 return new FrameData { ID = id, Status = FrameStatus.Lost };
                                             }

@@ -77,11 +77,11 @@ namespace Welvaren.GEV
             // Access modes are tried in this order, and the search stops at the first mode that
             // finds any camera.
             foreach (var accessMode in new uint[] {
-                4,
-                0,
-                1,
-                5,
-                6
+                CyDeviceAccessModes.EBUS,
+                CyDeviceAccessModes.DRV,
+                CyDeviceAccessModes.UDP,
+                CyDeviceAccessModes.GEV,
+                CyDeviceAccessModes.GEV_EBUS
             })
             {
                 // Later modes are not searched once a device is found, so cameras seen only in

@@ -394,7 +394,7 @@ namespace Welvaren.GEV.MVC
 			VerifyResult(_grabber.SetParameter(CyGrabberParams.INTERLACED, 0, false));
 			VerifyResult(_grabber.SetParameter(CyGrabberParams.PACKED, 0, false));
 			VerifyResult(_grabber.SetParameter(CyGrabberParams.NORMALIZED, 0, false));
-			VerifyResult(_grabber.SetParameter(CyGrabberParams.PIPE_COUNT, 2, false));
+			VerifyResult(_grabber.SetParameter(CyGrabberParams.PIPE_COUNT, CyGrabberPipeCount.TWO, false));
 			VerifyResult(_grabber.SetParameter(CyGrabberParams.WATER_LEVEL, 3, false));
 
 			CyDevice device = _grabber.GetDevice();
@@ -496,7 +496,7 @@ namespace Welvaren.GEV.MVC
 			VerifyResult(config.SetParameter(CyConfigParams.REQUEST_TIMEOUT, (long)uint.MaxValue, false));
 			VerifyResult(config.SetParameter(CyConfigParams.FIRST_PACKET_TIMEOUT, (long)uint.MaxValue, false));
 			VerifyResult(config.SetParameter(CyConfigParams.PACKET_TIMEOUT, 1000, false));
-			VerifyResult(config.SetParameter(CyConfigParams.DATA_SENDING_MODE, 0x00, false));
+			VerifyResult(config.SetParameter(CyConfigParams.DATA_SENDING_MODE, CyDeviceDataSendingModes.UNICAST, false));
 			VerifyResult(config.SetParameter(CyConfigParams.DATA_SENDING_MODE_MASTER, 0x01, false));
 
 			// Connect

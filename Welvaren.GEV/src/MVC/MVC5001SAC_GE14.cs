@@ -480,7 +480,7 @@ namespace Welvaren.GEV.MVC
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.INTERLACED, 0));
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.PACKED, 0));
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.NORMALIZED, 0));
-            VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.PIPE_COUNT, 2));
+            VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.PIPE_COUNT, CyGrabberPipeCount.TWO));
             VerifyResult(_grabber.SetParameter((UInt32)CyGrabberParams.WATER_LEVEL, 3));
 
             CyDevice device = _grabber.GetDevice();
@@ -668,7 +668,7 @@ namespace Welvaren.GEV.MVC
                 {
                     // Error code 23 is raised when the device is reset while no grabber is
                     // connected.
-                    throw new CyException(23);
+                    throw new CyException(CyResult.NOT_CONNECTED);
                 }
 
                 InitializeDevice();
