@@ -243,8 +243,8 @@ namespace Welvaren.GEV
         /// </summary>
         private CyGrabber ConnectGrabber()
         {
-            var cyDevice = CyDeviceFinder.Create();
-            var devices = cyDevice.EnumerateDevices(1000);
+            var finder = CyDeviceFinder.Create();
+            var devices = finder.EnumerateDevices(1000);
             if (devices.Length == 0)
             {
                 throw new InvalidOperationException("Camera not found.");
@@ -282,7 +282,7 @@ namespace Welvaren.GEV
             {
                 ip = string.Format("[{0}]", _ip);
                 // Empty subnet mask and gateway are passed with the new IP.
-                VerifyResult(cyDevice.SetIP(deviceEntry.Mode, deviceEntry.AdapterID, deviceEntry.AddressMAC, ip, string.Empty, string.Empty));
+                VerifyResult(finder.SetIP(deviceEntry.Mode, deviceEntry.AdapterID, deviceEntry.AddressMAC, ip, string.Empty, string.Empty));
             }
 
             var config = CyConfig.Create();
@@ -366,8 +366,8 @@ namespace Welvaren.GEV
         /// <returns></returns>
         public static string[] ListDevices()
         {
-            var cyDevice = CyDeviceFinder.Create();
-            var devices = cyDevice.EnumerateDevices(1000);
+            var finder = CyDeviceFinder.Create();
+            var devices = finder.EnumerateDevices(1000);
             // Only MAC addresses are returned, in the form the constructor accepts.
             return Array.ConvertAll(devices, dev => dev.AddressMAC);
         }

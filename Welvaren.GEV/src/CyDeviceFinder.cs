@@ -40,9 +40,9 @@ namespace Welvaren.GEV
         {
             // The native adapter ID object is only needed for this call and is destroyed right
             // after.
-            using (var gev = new CyAdapterID(aAdapterID))
+            using (var adapter = new CyAdapterID(aAdapterID))
             {
-                return CyDeviceFinder_SetIP(this.Handle, aAccessMode, gev.Handle, aMAC, aIP, aSubnetMask, aGateway);
+                return CyDeviceFinder_SetIP(this.Handle, aAccessMode, adapter.Handle, aMAC, aIP, aSubnetMask, aGateway);
             }
         }
 

@@ -83,25 +83,25 @@ namespace Welvaren.GEV
                     _queryFrame = (byte[] dstBuffer, int timeout) =>
                     {
                         if(isStop) return -1;
-                        Pair<int, byte[]> lfb;
+                        Pair<int, byte[]> frame;
                         if (timeout >= 0)
                         {
-                            if(!validBuffers.TryDequeue(timeout, out lfb))
+                            if(!validBuffers.TryDequeue(timeout, out frame))
                             {
                                 return -1;
                             }
                         }
                         else
                         {
-                            while(!validBuffers.TryDequeue(1000, out lfb))
+                            while(!validBuffers.TryDequeue(1000, out frame))
                             {
                                 if(isStop) return -1;
                             }
                         }
 
-                        Array.Copy(lfb.Second, dstBuffer, Math.Min(lfb.Second.Length, dstBuffer.Length));
-                        MemoryPool.Recycle(lfb.Second);
-                        return lfb.First;
+                        Array.Copy(frame.Second, dstBuffer, Math.Min(frame.Second.Length, dstBuffer.Length));
+                        MemoryPool.Recycle(frame.Second);
+                        return frame.First;
                     };
 
                     Action<int> startGrabbing = (int i) =>
@@ -140,7 +140,7 @@ namespace Welvaren.GEV
                         if (ret == CyResult.OK)
                         {
                             gcHandles[ping].Free();
-                            byte[] tmp = buffers[ping];
+                            byte[] grabbed = buffers[ping];
                             buffers[ping] = null;
 
                             try
@@ -157,11 +157,11 @@ namespace Welvaren.GEV
                                 // with bufferCount 3 and 3 queued, frame 4 is recycled.
                                 if (validBuffers.Count < bufferCount)
                                 {
-                                    validBuffers.Enqueue(new Pair<int, byte[]>(count, tmp));
+                                    validBuffers.Enqueue(new Pair<int, byte[]>(count, grabbed));
                                 }
                                 else
                                 {
-                                    MemoryPool.Recycle(tmp);
+                                    MemoryPool.Recycle(grabbed);
                                 }
                                 count++;
                                 SwapPingPong(ref ping, ref pong);
@@ -195,10 +195,10 @@ namespace Welvaren.GEV
 
                     while (validBuffers.Count != 0)
                     {
-                        Pair<int, byte[]> lfb;
-                        if(validBuffers.TryDequeue(0, out lfb))
+                        Pair<int, byte[]> frame;
+                        if(validBuffers.TryDequeue(0, out frame))
                         {
-                            MemoryPool.Recycle(lfb.Second); 
+                            MemoryPool.Recycle(frame.Second); 
                         }
                     }
 

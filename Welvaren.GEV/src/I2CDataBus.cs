@@ -80,13 +80,13 @@ namespace Welvaren.GEV
             if (result != 0) return result;
             // Short pause before reading the reply.
             Thread.Sleep(5);
-            byte[] buffer2 = new byte[5];
+            byte[] answer = new byte[5];
             bufferSize = 1;
-            result = device.ReceiveAnswer(serialPortIndex, buffer2, ref bufferSize, 0, 0);
+            result = device.ReceiveAnswer(serialPortIndex, answer, ref bufferSize, 0, 0);
             if (result != 0) return result;
             // The reply is rejected when either check fails: the size is not 1 or the echoed byte
             // differs from the sent address.
-            if (bufferSize != 1 || buffer2[0] != buffer[0]) return CyResult.UNKNOWN_ERROR;
+            if (bufferSize != 1 || answer[0] != buffer[0]) return CyResult.UNKNOWN_ERROR;
 
             return result;
         }

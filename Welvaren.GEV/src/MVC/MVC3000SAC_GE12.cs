@@ -67,7 +67,7 @@ namespace Welvaren.GEV.MVC
 
 		private static uint WriteRegisterMVC(CyDevice device, byte aAddress, ushort aValue)
 		{
-			uint _port = CyRS_232_485Port.CY_COMM_PORT_232_485;
+			uint port = CyRS_232_485Port.CY_COMM_PORT_232_485;
 
 			// Disable System Port if it was enable.
 			if (device.IsSystemSerialPortEnabled())
@@ -81,13 +81,13 @@ namespace Welvaren.GEV.MVC
 				}
 			}
 
-			uint result = device.ConfigPort(_port, "8N1-9600");
+			uint result = device.ConfigPort(port, "8N1-9600");
 			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;
 			}
 
-			result = device.ResetAnswerQueue(_port);
+			result = device.ResetAnswerQueue(port);
 			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;
@@ -106,7 +106,7 @@ namespace Welvaren.GEV.MVC
 			aCommandReq[6] = 0x0A;
 
 			uint qlen = 1;
-			result = device.SendCommand(_port, aCommandReq, (uint)aCommandReq.Length, 0);
+			result = device.SendCommand(port, aCommandReq, (uint)aCommandReq.Length, 0);
 			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;
@@ -118,7 +118,7 @@ namespace Welvaren.GEV.MVC
 			// Get answer
 			byte[] aAckReq = new byte[5];
 			qlen = 1;
-			result = device.ReceiveAnswer(_port, aAckReq, ref qlen, 0, 0);
+			result = device.ReceiveAnswer(port, aAckReq, ref qlen, 0, 0);
 			if (result != CyResult.CY_RESULT_OK)
 			{
 				return result;

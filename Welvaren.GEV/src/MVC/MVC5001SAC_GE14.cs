@@ -114,10 +114,10 @@ namespace Welvaren.GEV.MVC
             Thread.Sleep(5);
 
             // Receive data in I2C bus
-            byte[] szTemp = new byte[5];
+            byte[] answer = new byte[5];
             // The reply buffer holds 5 bytes, but only one byte is requested.
             uSize = 1;
-            uRes = device.ReceiveAnswer(uPortNum, szTemp, ref uSize, 0, 0);
+            uRes = device.ReceiveAnswer(uPortNum, answer, ref uSize, 0, 0);
             if (uRes != 0)
             {
                 return uRes;
@@ -125,7 +125,7 @@ namespace Welvaren.GEV.MVC
 
             // I2C_ERROR (0x22) is returned when the reply length is not 1 or its first byte does
             // not echo the address.
-            if ((uSize != 1) || (szTemp[0] != pucData[0]))
+            if ((uSize != 1) || (answer[0] != pucData[0]))
             {
                 return 0x22; // Resulte code is I2C_ERROR
             }
@@ -227,10 +227,10 @@ namespace Welvaren.GEV.MVC
         {
             // The width is sent in 0.1 ms units with a minimum of 1. For example, 2.34 ms becomes
             // 23. The write status is not checked here.
-            ushort _millisecond = (ushort)Math.Round(millisecond * 10);
-            _millisecond = Math.Max(_millisecond, (ushort)1);
+            ushort pulseWidth = (ushort)Math.Round(millisecond * 10);
+            pulseWidth = Math.Max(pulseWidth, (ushort)1);
 
-            WriteRegisterMVC(device, (byte)MVC_Register.EXSYNC_DELAY_REG, _millisecond);
+            WriteRegisterMVC(device, (byte)MVC_Register.EXSYNC_DELAY_REG, pulseWidth);
         }
 
         static void SoftTrigger(CyDevice device)
