@@ -1004,8 +1004,7 @@ namespace Welvaren.GEV.MVC
                 }
                 set
                 {
-                    var raw = TotalGainToRawGain(value);
-                    _rawGain = raw;
+                    _rawGain = TotalGainToRawGain(value);
                 }
             }
 
