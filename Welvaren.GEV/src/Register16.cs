@@ -1,7 +1,7 @@
 namespace Welvaren.GEV
 {
     /// <summary>
-    /// A 16-bit register description; WriteMask presumably marks which bits may be written.
+    /// A 16-bit register description; WriteMask marks which bits may be written.
     /// </summary>
     internal class Register16
     {
