@@ -25,16 +25,16 @@ namespace Welvaren.GEV
         private static extern IntPtr CyMonitoredBuffer_Init(IntPtr aBuffer, uint aBufferSize, uint aID);
 
         [DllImport("CyComLib64.dll", EntryPoint = "CyUserBuffer_GetID")]
-        private static extern uint CyUserBuffer_GetID(IntPtr aHandler);
+        private static extern uint CyUserBuffer_GetID(IntPtr aHandle);
 
         [DllImport("CyComLib64.dll", EntryPoint = "CyUserBuffer_GetCompletionEvent")]
-        private static extern IntPtr CyUserBuffer_GetCompletionEvent(IntPtr aHandler);
+        private static extern IntPtr CyUserBuffer_GetCompletionEvent(IntPtr aHandle);
 
         [DllImport("CyComLib64.dll", EntryPoint = "CyUserBuffer_GetImageInfo")]
-        private static extern IntPtr CyUserBuffer_GetImageInfo(IntPtr aHandler);
+        private static extern IntPtr CyUserBuffer_GetImageInfo(IntPtr aHandle);
 
         [DllImport("CyComLib64.dll", EntryPoint = "CyUserBuffer_GetBuffer")]
-        private static extern IntPtr CyUserBuffer_GetBuffer(IntPtr aHandler);
+        private static extern IntPtr CyUserBuffer_GetBuffer(IntPtr aHandle);
 
 
         /// <summary>
