@@ -200,10 +200,9 @@ namespace Welvaren.GEV
 
         private static void SetColorGains(CyDevice device, ushort redGain, ushort greenGain, ushort blueGain)
         {
-            // Every gain is masked to 7 bits (0 to 127). The mono gain register and both green
-            // registers take the green value, and GREEN1 takes the blue value.
-            I2CWriteRegister(device, (byte)MVC_I2C.MONO_GAIN, (ushort)(greenGain & 0x7F));
-            I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (ushort)(blueGain & 0x7F));
+            // Every gain is masked to 7 bits (0 to 127). Both green registers take the green value.
+            I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (ushort)(greenGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.BLUE_GAIN, (ushort)(blueGain & 0x7F));
             I2CWriteRegister(device, (byte)MVC_I2C.RED_GAIN, (ushort)(redGain & 0x7F));
             I2CWriteRegister(device, (byte)MVC_I2C.GREEN2_GAIN, (ushort)(greenGain & 0x7F));
         }

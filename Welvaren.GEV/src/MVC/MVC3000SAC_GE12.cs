@@ -163,8 +163,8 @@ namespace Welvaren.GEV.MVC
 		{
 			// Green is written to both 0x2B and 0x2E. Only the low 7 bits of each gain are kept,
 			// so 130 becomes 2.
-			I2CWriteRegister(device, (byte)MVC_I2C.MONO_GAIN, (ushort)(greenGain & 0x7F));
-			I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (ushort)(blueGain & 0x7F));
+			I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (ushort)(greenGain & 0x7F));
+			I2CWriteRegister(device, (byte)MVC_I2C.BLUE_GAIN, (ushort)(blueGain & 0x7F));
 			I2CWriteRegister(device, (byte)MVC_I2C.RED_GAIN, (ushort)(redGain & 0x7F));
 			I2CWriteRegister(device, (byte)MVC_I2C.GREEN2_GAIN, (ushort)(greenGain & 0x7F));
 		}

@@ -168,8 +168,8 @@ namespace Welvaren.GEV.MVC
         /// </summary>
         static void SetColorGains(CyDevice device, UInt16 redGain, UInt16 greenGain, UInt16 blueGain)
         {
-            I2CWriteRegister(device, (byte)MVC_I2C.MONO_GAIN, (UInt16)(greenGain & 0x7F));
-            I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (UInt16)(blueGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.GREEN1_GAIN, (UInt16)(greenGain & 0x7F));
+            I2CWriteRegister(device, (byte)MVC_I2C.BLUE_GAIN, (UInt16)(blueGain & 0x7F));
             I2CWriteRegister(device, (byte)MVC_I2C.RED_GAIN, (UInt16)(redGain & 0x7F));
             I2CWriteRegister(device, (byte)MVC_I2C.GREEN2_GAIN, (UInt16)(greenGain & 0x7F));
         }
